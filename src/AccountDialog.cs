@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Gfx;
+using static AlmeRen.Gfx;
 
 namespace AlmeRen
 {

@@ -1,5 +1,5 @@
 /*
- * Turns on visual styles, GDI+ text rendering and system-aware high-DPI scaling.
+ * Turns on visual styles and GDI+ text rendering.
  */
 using System.Windows.Forms;
 
@@ -9,6 +9,5 @@ internal static class ApplicationConfiguration
     {
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

@@ -225,7 +225,7 @@ public sealed class Auth
     /// With remember false, a refresh token in the response is neither kept in memory nor written
     /// to disk, so the session cannot be resumed later.
     /// </summary>
-    public Task<Result> LoginAsync(string id, string pw, bool remember, CancellationToken ct)
+    public Task<Result> LoginAsync(string id, string pw, bool remember, CancellationToken ct = default)
         => Call(new { grant_type = "password", client_id = Game, client = "launcher", audience = TargetAccount,
                       username = id, password = pw, device = Device, machine = Machine },
                 remember, isRefresh: false, ct, TargetAccount);
@@ -234,7 +234,7 @@ public sealed class Auth
     /// Session resume: renews the access token using the saved refresh token.
     /// The stored value is replaced — the server rotates it on every use.
     /// </summary>
-    public async Task<Result> ResumeAsync(CancellationToken ct, bool force = false)
+    public async Task<Result> ResumeAsync(CancellationToken ct = default, bool force = false)
     {
         await refreshGate.WaitAsync(ct);
         try
@@ -306,6 +306,7 @@ public sealed class Auth
             // Kept even when the error code is unknown, so the form can show the server's own
             // wording.
             LastMessage = Str(root, "msg");
+            BanUntil = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("until", out var until) && until.ValueKind == JsonValueKind.Number ? until.GetInt64() : 0;
             // For example, a login answered with 503 and no code gives Error, while 400 and no
             // code gives BadCredentials; the same 400 on a refresh gives Error.
             return Str(root, "error") switch
@@ -340,7 +341,7 @@ public sealed class Auth
     /// A short-lived account code for the game's <c>--handoff</c> flag,
     /// or null on any failure. The account access token never reaches the game process.
     /// </summary>
-    public async Task<string?> GameArgsAsync(CancellationToken ct)
+    public async Task<string?> GameArgsAsync(CancellationToken ct = default)
     {
         // Fails without a request when no fresh account token can be obtained.
         if (!await AccountReadyAsync(ct)) return null;
@@ -551,7 +552,7 @@ public sealed class Auth
     DateTime gameExp = DateTime.MinValue;
 
     /// <summary>A plain POST; only the server's error code matters for the caller.</summary>
-    public async Task<Reply> PostAsync(string path, object body, CancellationToken ct)
+    public async Task<Reply> PostAsync(string path, object body, CancellationToken ct = default)
     {
         try
         {

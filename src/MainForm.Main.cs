@@ -57,7 +57,7 @@ public sealed partial class MainForm
     {
         // 시작할 때: 서버에 아이디·비밀번호로 보낸 적은 없다. 저장해 둔 표만 확인한다.
         var r = await auth.ResumeAsync(cts.Token);
-        if (r == Auth.Status.Ok) OnLoginChanged();
+        if (r == Auth.Result.Ok) OnLoginChanged();
     }
 
     private void SetLang(string lang)

@@ -320,11 +320,11 @@ public sealed partial class MainForm
             MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent,
             BackColor = Color.FromArgb(26, 23, 20), ForeColor = Theme.Tx, ShowInTaskbar = false
         };
-        var email = Line(L.T("이메일로 나를 찾을 수 있게 하기"), p.Email, 24);
+        var email = CheckRow(L.T("이메일로 나를 찾을 수 있게 하기"), p.Email, 24);
         // The checkbox is ticked when Requests is 0 and saved back as 0 when ticked and 1 when
         // not, so the stored value and the ticked state are inverted.
-        var reqs = Line(L.T("친구 요청 받기"), p.Requests == 0, 56);
-        var hide = Line(L.T("오프라인으로 보이기"), p.Hidden, 88);
+        var reqs = CheckRow(L.T("친구 요청 받기"), p.Requests == 0, 56);
+        var hide = CheckRow(L.T("오프라인으로 보이기"), p.Hidden, 88);
         var msg = new Label { ForeColor = Theme.RedTx, Font = Fonts.Medium(12), AutoSize = false, Bounds = new Rectangle(28, 124, 364, 20) };
         var ok = new GfxButton { Action = true, Text = L.T("저장"), Font = Fonts.Bold(14), BackColor = dlg.BackColor, Bounds = new Rectangle(28, 158, 178, 42) };
         var no = new GfxButton { Text = L.T("닫기"), Font = Fonts.Medium(13), BackColor = dlg.BackColor, Bounds = new Rectangle(214, 158, 178, 42) };

@@ -479,7 +479,7 @@ public static class SCodec {
             if (!root.TryGetProperty("social", out var s)) { fails.Add("벡터에 social 칸이 없음(REVIEW_TODO S332 전의 벡터)"); return fails; }
             // Version 3 and the magic must match. A mismatch is only recorded, and checking
             // continues.
-            if (s.GetProperty("version").GetInt32() != 3 || s.GetProperty("magic").GetInt32() != 0x4B53)
+            if (s.GetProperty("version").GetInt32() != SProto.Version || s.GetProperty("magic").GetInt32() != SProto.Magic)
                 fails.Add("판 · magic 이 생성물과 다름");
             int frames = 0;
             // Each frame is checked both ways. A c2s frame is encoded from its args and the hex

@@ -163,7 +163,7 @@ public static class SProto
     };
 
     /// 묶음 모양. 이름 → (부품별 발행 이름, 정의) 목록.
-    public static readonly Dictionary<string, (string field, string type)[]> Records = new()
+    public static readonly Dictionary<string, (string Name, string Type)[]> Records = new()
     {
         ["Card"] = new[]
         {

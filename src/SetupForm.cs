@@ -357,13 +357,13 @@ sealed class SetupForm : Form
     /// <summary>폴더 선택. 고른 폴더가 VALVINIX 가 아니면 그 안에 VALVINIX 를 붙인다</summary>
     void Pick()
     {
-        using var d = new FolderBrowserDialog { Description = L.T("설치할 폴더"), UseDescriptionForTitle = true, ShowNewFolderButton = true };
+        using var d = new FolderBrowserDialog { Description = L.T("설치할 폴더"), ShowNewFolderButton = true };
         try
         {
             // 현재 경로가 남아 있으면 그 상위에서 연다
             var up = Path.GetDirectoryName(dir);
             // Opens at the parent because dir itself may not exist before installing.
-            if (up != null && Directory.Exists(up)) d.InitialDirectory = up;
+            if (up != null && Directory.Exists(up)) d.SelectedPath = up;
         }
         catch (ArgumentException) { }
         // Cancelling or returning an empty path leaves dir unchanged.

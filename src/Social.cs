@@ -72,10 +72,10 @@ public sealed class Social
         {
             // Closed forgets everything held, while Stopped keeps the rows for the window but
             // marks them no longer loaded.
-            if (net.Now is SocialNet.State.Closed or SocialNet.State.Stopped)
+            if (net.Now is SocialNet.State.Off or SocialNet.State.Stopped)
                 lock (lk)
                 {
-                    if (net.Now == SocialNet.State.Closed) { people.Clear(); convs.Clear(); msgPeer.Clear(); invites.Clear(); }
+                    if (net.Now == SocialNet.State.Off) { people.Clear(); convs.Clear(); msgPeer.Clear(); invites.Clear(); }
                     Loaded = false; ++gen;
                 }
                     // gen moves on the reader thread: whatever fill was in flight
@@ -152,7 +152,7 @@ public sealed class Social
         for (int i = 0; i < ReadTries; ++i)
         {
             r = await net.RequestAsync(line, args);
-            if (r.Res.Rsn != ResCode.Busy) return r;
+            if (r.Res.Rsn != Reason.BUSY) return r;
             // The wait is the server's Arg in milliseconds, held between 100 and 5000: an Arg of
             // 20 waits 100 ms and one of 9000 waits 5 s.
             await Task.Delay(System.TimeSpan.FromMilliseconds(System.Math.Clamp(r.Res.Arg, 100, 5000)));
@@ -220,7 +220,7 @@ public sealed class Social
         }
         foreach (ulong who in todo)
         {
-            var ar = await ReadAsync("chat.hist", new(){ ["conv"] = new Conv(CConv.Dm, who), ["before"] = 0UL, ["count"] = HistMax });
+            var ar = await ReadAsync("chat.hist", new(){ ["conv"] = new Conv(SocialConv.Whisper, who), ["before"] = 0UL, ["count"] = HistMax });
             // A failed history read skips that one peer and goes on with the rest.
             if (!ar.Res.Ok) continue;
             lock (lk)
@@ -245,7 +245,7 @@ public sealed class Social
     // past Keep; true only when it was not already held
     private bool Put(ChatMsg m)
     {
-        if (m.Kind != CConv.Dm || m.Peer == 0) return false; // a channel has no list here, and neither does a thread
+        if (m.Kind != SocialConv.Whisper || m.Peer == 0) return false; // a channel has no list here, and neither does a thread
         if (!convs.TryGetValue(m.Peer, out SortedList<ulong, ChatMsg>? l)) convs[m.Peer] = l = [];
         // The id is mapped even when the message is already held, which keeps PeerOfMsg answering
         // for it.
@@ -264,7 +264,7 @@ public sealed class Social
     {
         switch (f.Line.Op)
         {
-            case OpMsg.Push:
+            case OpS2C.ChatMsg:
             {
                 // the log is capped on this end, and a message already held is not announced again
                 ChatMsg m = ChatMsg.Of((Dictionary<string, object?>)f.Args["msg"]!);
@@ -275,7 +275,7 @@ public sealed class Social
                 Changed?.Invoke();
                 return;
             }
-            case OpFriend.Changed:
+            case OpS2C.FriendEv:
             {
                 // The wire gives integers boxed as long, and unboxing straight to int would throw,
                 // hence the two casts.
@@ -296,7 +296,7 @@ public sealed class Social
                 Changed?.Invoke();
                 return;
             }
-            case OpFriend.Invited:
+            case OpS2C.FriendInvite:
             {
                 // the kind is the switch — 1 asks us in, 2 withdraws,
                 // anything else is left alone

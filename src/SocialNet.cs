@@ -9,7 +9,7 @@
  */
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
-using static SProto;
+using static AlmeRen.SProto;
 
 namespace AlmeRen;
 
@@ -150,7 +150,7 @@ public sealed partial class SocialNet : IDisposable
         // Only request lines are accepted here; notifications go through SendGated without a
         // reply.
         var ln = SCodec.C2S(line);
-        if (ln.Kind != LKind.Req) throw new ArgumentException($"{line} 은 요청 줄이 아님");
+        if (ln.Kind != LineKind.Req) throw new ArgumentException($"{line} 은 요청 줄이 아님");
         var done = new TaskCompletionSource<Reply>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Holding the gate across numbering and sending keeps frames in sequence order; otherwise
         // two callers could take 5 and 6 and send 6 first.

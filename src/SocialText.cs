@@ -2,7 +2,6 @@
  * Turns chat results and disconnect codes into localized messages; success yields an empty string,
  * and stop codes 8, 9 and 13 prefer non-empty server text.
  */
-using Social;
 
 namespace AlmeRen;
 
