@@ -478,8 +478,8 @@ public sealed partial class MainForm
             // toast with that friend's name and reloads the roster. Any other outcome keeps the
             // dialog open and shows the SCodec message, using the friend's Why text when one
             // exists.
-            if (f != null && res == SCodec.Res.Ok) { dlg.Close(); toast.Show(string.Format(L.T("{0} 님에게 친구 요청을 보냈습니다."), FName(f)), Theme.Ok); _ = RefreshFriendsAsync(); }
-            else msg.Text = SCodec.Message(res, f?.Why ?? "");
+            if (f != null && res.Ok) { dlg.Close(); toast.Show(string.Format(L.T("{0} 님에게 친구 요청을 보냈습니다."), FName(f)), Theme.Ok); _ = RefreshFriendsAsync(); }
+            else msg.Text = SocialText.Result(res);
         };
         // Enter in the box acts like the send button. Handled stops the key from being processed
         // further by the input.
@@ -492,7 +492,7 @@ public sealed partial class MainForm
     }
 
     /// <summary>Whether the text has the shape of an email address.</summary>
-    static bool LooksEmail(string q)
+    internal static bool LooksEmail(string q)
     {
         int at = q.IndexOf('@');
         return at > 0 && q.IndexOf('.', at) > at + 1 && !q.EndsWith('.');

@@ -207,7 +207,7 @@ public static class SCodec {
             case K.Str: {
                 string s = v switch { string x => x, null => "", _ => throw new ArgumentException("글이 아님") };
                 if (new StringInfo(s).LengthInTextElements > t.Max
-                    && s.EnumerateRunes().Count() > t.Max) throw new ArgumentException($"글자 수 상한 {t.Max} 넘음");
+                    || s.EnumerateRunes().Count() > t.Max) throw new ArgumentException($"글자 수 상한 {t.Max} 넘음");
                 var bytes = Encoding.UTF8.GetBytes(s);   // 한글이 끼이면 바이트 수로 센다
                 // The length prefix counts UTF-8 bytes, not characters, so two Hangul syllables
                 // give a prefix of 6.

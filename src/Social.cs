@@ -344,6 +344,13 @@ public sealed class Social
 
     public async Task<Res> RequestAsync(ulong uid, string name)
         => (await net.RequestAsync("friend.request", new() { ["uid"] = uid, ["name"] = uid == 0 ? name : "" })).Res;
+    // a request by what was typed: found first — an email, a social id with '#', else a character
+    // name (search_by 3, 1, 2) — then asked by uid; the friend is built from the search reply
+    public async Task<(Res res, Friend? f)> RequestAsync(string query)
+    {
+        var (r, uid, tag, cname) = await SearchAsync(MainForm.LooksEmail(query) ? 3 : query.Contains('#') ? 1 : 2, query);
+        return r.Ok ? (await RequestAsync(uid, ""), new Friend(uid, tag, cname, "", 0, 0, false, "", "")) : (r, null);
+    }
     public async Task<Res> AcceptAsync(ulong uid)
         => (await net.RequestAsync("friend.accept", new() { ["uid"] = uid })).Res;
     public async Task<Res> RemoveAsync(ulong uid)

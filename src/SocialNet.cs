@@ -329,7 +329,7 @@ public sealed partial class SocialNet : IDisposable
     #endregion
 
     // 보내기 중의 소켓 오류는 삼킨다
-    static async Task SendRaw(ISocialSocket? s, byte[] f) { if (s == null) return; try { await s.SendAsync(f, CancellationToken.None); } catch (Exception e) when (e is WebSocketException or IOException or ObjectDisposedException or InvalidOperationException) { } }
+    static async Task SendRaw(ISocialSocket? s, byte[] f) { if (s == null) return; try { await s.SendAsync(f, CancellationToken.None); } catch (Exception e) when (e is WebSocketException or IOException or ObjectDisposedException or InvalidOperationException or OperationCanceledException) { } }
     /// <summary>
     /// Returns null either when the socket gives null or when nothing arrives within idle;
     /// cancellation of the outer ct is rethrown.
