@@ -154,7 +154,7 @@ namespace AlmeRen
             // UseShellExecute lets the shell open the URL in the default handler. Launch failures
             // are swallowed, and the hint text below is shown either way.
             try { Process.Start(new ProcessStartInfo(signupUrl) { UseShellExecute = true }); }
-            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { }
+            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { MainForm.OpenXdg(signupUrl); }
             Say(L.T("홈페이지 가입 화면을 열었습니다. 가입한 뒤 여기서 로그인해 주세요."));
         }
 

@@ -140,7 +140,13 @@ public sealed partial class MainForm
     private static void Open(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception e) when (e is Win32Exception or InvalidOperationException) { }
+        catch (Exception e) when (e is Win32Exception or InvalidOperationException) { OpenXdg(url); }
+    }
+
+    // Mono 6.6+ opens no URL through the shell (mono/mono#19836): its own handler, xdg-open, is run directly
+    internal static void OpenXdg(string url)
+    {
+        try { Process.Start("xdg-open", url); } catch (Win32Exception) { }
     }
 
     private bool GameRunning => game is { HasExited: false };

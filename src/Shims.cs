@@ -4,7 +4,6 @@
  */
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Reflection;
 
 namespace AlmeRen;
 
@@ -16,7 +15,7 @@ static class Shims
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
 
         /// <summary>The launcher's own exe, also under Mono, where the process is the Mono binary.</summary>
-        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+        public static string? ProcessPath => typeof(Shims).Assembly.Location;
     }
 
     extension(string s)
