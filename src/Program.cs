@@ -135,8 +135,7 @@ static class Program
             {
                 // The delay lets the window finish loading before it is drawn into the bitmap.
                 await Task.Delay(6000);
-                using var bmp = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bmp, new Rectangle(0, 0, form.Width, form.Height));
+                using var bmp = Snap(form);
                 bmp.Save(args[shot + 1], System.Drawing.Imaging.ImageFormat.Png);
                 if (args.Contains("--shotacct")) // 계정 대화상자도 같이 찍는다 (미리보기)
                 {
@@ -146,8 +145,7 @@ static class Program
                         cfg.SiteUrl.TrimEnd('/') + "/signup") { StartPosition = FormStartPosition.Manual, Location = new Point(-4000, 0) };
                     ad.Show();
                     await Task.Delay(800);
-                    using var abmp = new Bitmap(ad.Width, ad.Height);
-                    ad.DrawToBitmap(abmp, new Rectangle(0, 0, ad.Width, ad.Height));
+                    using var abmp = Snap(ad);
                     // ChangeExtension with null strips the extension, so "out.png" gives
                     // "out_acct.png".
                     abmp.Save(Path.ChangeExtension(args[shot + 1], null) + "_acct.png", System.Drawing.Imaging.ImageFormat.Png);
@@ -160,8 +158,7 @@ static class Program
                         rd.Location = new Point(-4000, 0);
                         rd.Show();
                         await Task.Delay(4000);
-                        using var rbmp = new Bitmap(rd.Width, rd.Height);
-                        rd.DrawToBitmap(rbmp, new Rectangle(0, 0, rd.Width, rd.Height));
+                        using var rbmp = Snap(rd);
                         rbmp.Save(Path.ChangeExtension(args[shot + 1], null) + "_realm.png", System.Drawing.Imaging.ImageFormat.Png);
                         rd.Close();
                         rd.Dispose();
@@ -181,6 +178,20 @@ static class Program
             Updater.AwaitSwap(sw);
         }
         return 0;
+    }
+
+    /// <summary>
+    /// The control drawn into a bitmap with its children over it, last child first: Mono's
+    /// DrawToBitmap paints the control alone.
+    /// </summary>
+    static Bitmap Snap(Control c)
+    {
+        var b = new Bitmap(c.Width, c.Height);
+        c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+        using var g = Graphics.FromImage(b);
+        foreach (var k in c.Controls.Cast<Control>().Reverse().Where(k => k.Visible))
+            using (var kb = Snap(k)) g.DrawImage(kb, k.Left, k.Top);
+        return b;
     }
 
     /// <summary>저수준 후크 표본 시험 — 주입한 클릭을 넣고, 기준넘음·점프·주입·장치없음을 센다.</summary>
