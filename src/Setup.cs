@@ -260,7 +260,7 @@ internal static partial class Setup
             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
         }
         catch (Exception e) when (e is System.Runtime.InteropServices.COMException
-            or IOException or UnauthorizedAccessException or InvalidCastException) { }
+            or IOException or UnauthorizedAccessException or InvalidCastException or ArgumentException) { }
     }
 
     // 제거. 런처와 받은 게임 파일을 지운다.

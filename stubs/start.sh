@@ -55,10 +55,11 @@ cp "$R/game/Dreadwend.exe" "$R/dl/live/files/Dreadwend.exe"
 # 5. the stand-in server, in the background
 say "building the stand-in server"
 dotnet build "$S/server/Server.csproj" -nologo -v q -o "$R/srv" -p:BaseIntermediateOutputPath="$R/obj/server/" >&2
-if [ -f "$R/server.pid" ] && kill -0 "$(cat "$R/server.pid")" 2>/dev/null; then
-  say "stopping the previous server $(cat "$R/server.pid")"; kill "$(cat "$R/server.pid")"; sleep 1
-fi
-(cd "$S/server" && STUBS_DIR="$S" nohup dotnet "$R/srv/Server.dll" >> "$R/server.log" 2>&1 & echo $! > "$R/server.pid")
+if pkill -f "$R/srv/Server.dll"; then say "stopping the previous server"; sleep 1; fi
+cd "$S/server"
+STUBS_DIR="$S" nohup dotnet "$R/srv/Server.dll" >> "$R/server.log" 2>&1 < /dev/null &
+echo $! > "$R/server.pid"
+cd - > /dev/null
 i=0
 until curl -fs -o /dev/null http://127.0.0.1:18080/launcher.json; do
   i=$((i+1)); [ $i -lt 60 ] || { say "the server did not answer; see $R/server.log"; exit 1; }; sleep 0.5
