@@ -476,8 +476,7 @@ public sealed partial class MainForm
             ok.Enabled = true;
             // Success needs both a returned friend and Ok. Success closes the dialog, shows a
             // toast with that friend's name and reloads the roster. Any other outcome keeps the
-            // dialog open and shows the SCodec message, using the friend's Why text when one
-            // exists.
+            // dialog open and shows the result's text.
             if (f != null && res.Ok) { dlg.Close(); toast.Show(string.Format(L.T("{0} 님에게 친구 요청을 보냈습니다."), FName(f)), Theme.Ok); _ = RefreshFriendsAsync(); }
             else msg.Text = SocialText.Result(res);
         };

@@ -256,7 +256,8 @@ public sealed class GuardTests : IDisposable
         var g = new Guard(auth, () => targets, game, gp.Id, w, (a, y) =>
         {
             lock (acts) acts.Add((a, y));
-            if (a == Guard.ActKick) gp.Kill();        // MainForm.OnGuardAct → StopGame
+            try { if (a == Guard.ActKick) gp.Kill(); }            // as MainForm.OnGuardAct → StopGame
+            catch (InvalidOperationException) { }
         }, s => { lock (log) log.Add(s); });
         g.Start();
         Until(() => Logged("감시 열림 ember1 주기=15초 파일=3"), 15000);
