@@ -16,10 +16,12 @@ mkdir -p "$R"
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
 
 # 1. stand-in CA and the server certificate for *.gameworld.example and *.chat-relay.example
+# (the CA gets a name of its own each time: Mono files trusted CAs by subject hash, so a new CA of
+# the same name would be dropped with the old one)
 if [ ! -f "$R/ca.crt" ] || [ ! -f "$R/server.crt" ]; then
   say "making the stand-in CA and server certificate"
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$R/ca.key" -out "$R/ca.crt" \
-    -subj "/CN=VALVINIX stand-in test CA" -addext "basicConstraints=critical,CA:TRUE" \
+    -subj "/CN=VALVINIX stand-in test CA $(date +%s)" -addext "basicConstraints=critical,CA:TRUE" \
     -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -keyout "$R/server.key" -out "$R/server.csr" -subj "/CN=gameworld.example" 2>/dev/null
   printf 'subjectAltName=DNS:*.gameworld.example,DNS:*.chat-relay.example\nbasicConstraints=CA:FALSE\nkeyUsage=digitalSignature,keyEncipherment\nextendedKeyUsage=serverAuth\n' > "$R/server.ext"
