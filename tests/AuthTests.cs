@@ -17,7 +17,7 @@ public class AuthTests
 
     // Config has only private init setters and Load reads the shared test output folder's launcher.json,
     // so the login address is set through its setter here.
-    static Config Cfg(string url)
+    internal static Config Cfg(string url)
     {
         var c = new Config();
         typeof(Config).GetProperty(nameof(Config.LoginUrl))!.SetValue(c, url);

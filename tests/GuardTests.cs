@@ -33,13 +33,6 @@ public sealed class GuardTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    static Config Cfg(string url)
-    {
-        var c = new Config();
-        typeof(Config).GetProperty(nameof(Config.LoginUrl))!.SetValue(c, url);
-        return c;
-    }
-
     /// Login (/auth/token: account grants get "a", game grants a fresh "g<n>" for server s1) and meta: every
     /// /v1/guard request is kept in Got and answered by On(path, body, n-th of that path), null = a plain answer.
     sealed class Fake : IDisposable
@@ -114,7 +107,7 @@ public sealed class GuardTests : IDisposable
     async Task<Guard> Run(Func<string, JsonElement, int, (int, string)?> on, InputWatch? w = null)
     {
         fake = new Fake { On = on };
-        auth = new Auth(Cfg(fake.Url));
+        auth = new Auth(AuthTests.Cfg(fake.Url));
         Assert.Equal(Auth.Result.Ok, await auth.LoginAsync("u", "p", true));
         proc = Process.Start("sleep", "60")!;
         var g = new Guard(auth, () => [new Guard.Target("s1", fake.Url)], dir, proc.Id, w,
@@ -227,7 +220,7 @@ public sealed class GuardTests : IDisposable
     [Fact]
     public async Task PlayJob_HandoffGameGuardBeatsAndKick()
     {
-        var cfg = Cfg(Stand);
+        var cfg = AuthTests.Cfg(Stand);
         auth = new Auth(cfg) { Machine = Guard.MachineValue() };
         Assert.Equal(Auth.Result.Ok, await auth.LoginAsync("carol@example.test", "carol123", true));
         var hand = await auth.GameArgsAsync();
