@@ -287,7 +287,10 @@ public sealed class Auth
                         }
                 // Game tokens come one per server; they share the game token's expiry.
                 if (root.TryGetProperty("servers", out var sv) && sv.ValueKind == JsonValueKind.Object)
-                    foreach (var p in sv.EnumerateObject()) { gameToks[p.Name] = p.Value.GetString() ?? ""; gameExp = toks[TargetGame].Exp; }
+                {
+                    foreach (var p in sv.EnumerateObject()) gameToks[p.Name] = p.Value.GetString() ?? "";
+                    gameExp = toks[TargetGame].Exp;
+                }
                 // The server rotates the refresh token on each use, so the new value replaces both
                 // the in-memory copy and the file.
                 if (remember && root.TryGetProperty("refresh_token", out var rt) && rt.ValueKind == JsonValueKind.String)
