@@ -106,7 +106,6 @@ public sealed class Updater
     {
         double total = Math.Max(1, todo.Sum(f => f.Size));
         long done = 0;
-        bool all = false;
         try
         {
             for (int i = 0; i < todo.Count; i++)
@@ -125,13 +124,9 @@ public sealed class Updater
                 }
                 done += f.Size;
             }
-            all = true;
+            InstalledVersion = m.Version;
         }
-        finally
-        {
-            if (all) InstalledVersion = m.Version;
-            Save();
-        }
+        finally { Save(); }
     }
 
     /// <summary>ko 를 뺀 언어 파일과 서명을 받아 game/i18n 에 덮어쓴다. 확인은 L.Load 가 한다.</summary>
