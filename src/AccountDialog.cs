@@ -83,11 +83,11 @@ namespace AlmeRen
             alt.Font = Fonts.Medium(13); alt.BackColor = Bg;
             alt.SetBounds(224, 396, 180, 48);
             // In Login mode this button opens the sign-up page and leaves the mode as it is. From
-            // Forgot it moves to Reset.
+            // Forgot it moves to Reset, and from Reset back to Forgot to send a new code.
             alt.Click += (_, _) =>
             {
                 if (mode == Mode.Login) { OpenSignup(); return; }
-                Switch(mode == Mode.Forgot ? Mode.Reset : Mode.Login);
+                Switch(mode == Mode.Forgot ? Mode.Reset : Mode.Forgot);
             };
             Controls.AddRange(new Control[] { title, msg, email, pw, pw2, code, remember, forgot, ok, alt });
             foreach (var b in new[] { email, pw, pw2, code })
@@ -151,8 +151,8 @@ namespace AlmeRen
 
         void OpenSignup()
         {
-            // UseShellExecute lets the shell open the URL in the default handler. Launch failures
-            // are swallowed, and the hint text below is shown either way.
+            // UseShellExecute lets the shell open the URL in the default handler. When that fails
+            // the URL goes to xdg-open, and the hint text below is shown either way.
             try { Process.Start(new ProcessStartInfo(signupUrl) { UseShellExecute = true }); }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { MainForm.OpenXdg(signupUrl); }
             Say(L.T("홈페이지 가입 화면을 열었습니다. 가입한 뒤 여기서 로그인해 주세요."));

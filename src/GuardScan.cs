@@ -1,7 +1,7 @@
 /*
  * Matches a loaded module or running process name against the lower-case names the guard server
  * lists. A name matches when, lower-cased and without its ".exe"/".dll" ending, it equals a listed
- * name or starts with one followed by a non-letter (so "cheatengine-x86_64" matches "cheatengine").
+ * name.
  */
 namespace AlmeRen;
 
@@ -10,6 +10,6 @@ static class GuardScan {
     public static bool Hit(string name, string[] mods) {
         var n = name.ToLowerInvariant();
         if (n.EndsWith(".exe", StringComparison.Ordinal) || n.EndsWith(".dll", StringComparison.Ordinal)) n = n[..^4];
-        return mods.Any(m => n == m || n.StartsWith(m, StringComparison.Ordinal) && !char.IsLetter(n[m.Length]));
+        return mods.Contains(n);
     }
 }

@@ -70,7 +70,7 @@ public sealed class Social
         net.Pushed += OnPush;
         net.Changed += () =>
         {
-            // Closed forgets everything held, while Stopped keeps the rows for the window but
+            // Off forgets everything held, while Stopped keeps the rows for the window but
             // marks them no longer loaded.
             if (net.Now is SocialNet.State.Off or SocialNet.State.Stopped)
                 lock (lk)

@@ -101,9 +101,11 @@ public sealed class Updater
         return (todo, todo.Sum(f => f.Size));
     }
 
-    /// <summary>todo 를 받아 해시를 확인한 뒤 바꿔 넣는다. 멈추면 끝난 파일은 남아 다음 번에 건너뛴다.</summary>
+    /// <summary>todo 를 받아 해시를 확인한 뒤 바꿔 넣는다. 멈추면 끝난 파일은 남아 다음 번에 건너뛴다.
+    /// 게임 실행 파일은 맨 끝에 받는다: 그것이 있으면 설치된 것으로 본다.</summary>
     public async Task ApplyAsync(Manifest m, List<FileEntry> todo, IProgress<(string, double)> progress, CancellationToken ct = default)
     {
+        todo = todo.OrderBy(f => Local(f.Path) == GameExe(m)).ToList();
         double total = Math.Max(1, todo.Sum(f => f.Size));
         long done = 0;
         try

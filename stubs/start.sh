@@ -57,7 +57,7 @@ cp "$R/game/Dreadwend.exe" "$R/dl/live/files/Dreadwend.exe"
 # 5. the stand-in server, in the background
 say "building the stand-in server"
 dotnet build "$S/server/Server.csproj" -nologo -v q -o "$R/srv" -p:BaseIntermediateOutputPath="$R/obj/server/" >&2
-if pkill -f "$R/srv/Server.dll"; then say "stopping the previous server"; sleep 1; fi
+if [ -f "$R/server.pid" ] && kill "$(cat "$R/server.pid")" 2>/dev/null; then say "stopping the previous server"; sleep 1; fi
 cd "$S/server"
 STUBS_DIR="$S" nohup dotnet "$R/srv/Server.dll" >> "$R/server.log" 2>&1 < /dev/null &
 echo $! > "$R/server.pid"

@@ -125,8 +125,7 @@ public sealed class GuardTests : IDisposable
 
     [Theory]
     [InlineData("x64dbg", true)]                    // equal
-    [InlineData("CheatEngine-x86_64.exe", true)]    // any case, a listed name then a non-letter
-    [InlineData("cheatengines.dll", false)]         // a listed name then a letter
+    [InlineData("CheatEngine.EXE", true)]           // any case, without its ending
     [InlineData("notepad.exe", false)]
     public void ScanHit(string name, bool hit) => Assert.Equal(hit, GuardScan.Hit(name, ["cheatengine", "x64dbg"]));
 

@@ -103,7 +103,7 @@ public sealed class UpdaterTests : IDisposable
         return u.FetchAsync();
     }
 
-    static Dictionary<string, byte[]> Two(string tag) => new() { ["data/a.txt"] = B("alpha " + tag), ["Dreadwend.exe"] = B("game " + tag) };
+    static Dictionary<string, byte[]> Two(string tag) => new() { ["Dreadwend.exe"] = B("game " + tag), ["data/a.txt"] = B("alpha " + tag) };
     static string Local(string p) => Path.Combine(Game, p.Replace('/', Path.DirectorySeparatorChar));
 
     [Fact]
@@ -112,7 +112,7 @@ public sealed class UpdaterTests : IDisposable
         var u = new Updater(Cfg());
         await Assert.ThrowsAsync<HttpRequestException>(() => u.FetchAsync());          // nothing served
         var m = await Publish(u, "1", Two("1"));
-        Assert.Equal(["data/a.txt", "Dreadwend.exe"], m.Files.Select(f => f.Path));
+        Assert.Equal(["Dreadwend.exe", "data/a.txt"], m.Files.Select(f => f.Path));
         srv.Files["manifest.json"] = B(Encoding.UTF8.GetString(srv.Files["manifest.json"]).Replace("\"1\"", "\"2\""));
         await Assert.ThrowsAsync<InvalidDataException>(() => u.FetchAsync());
         srv.Files["manifest.json.sig"] = B("not base64!");
@@ -140,7 +140,7 @@ public sealed class UpdaterTests : IDisposable
         File.Delete(Local("Dreadwend.exe"));
         Assert.Equal(["Dreadwend.exe"], u.Plan(m).todo.Select(f => f.Path));      // a missing file: found by cheap
         todo = u.Plan(m, null, true).todo;
-        Assert.Equal(["data/a.txt", "Dreadwend.exe"], todo.Select(f => f.Path));
+        Assert.Equal(["Dreadwend.exe", "data/a.txt"], todo.Select(f => f.Path));
         await u.ApplyAsync(m, todo, None);
         Assert.Equal("alpha 1", File.ReadAllText(a));
         Assert.Empty(new Updater(c).Plan(m, null, true).todo);
@@ -160,7 +160,8 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal("1", u.InstalledVersion);
     }
 
-    /// Resume as MainForm does it: the same Updater and the same todo list after the pause.
+    /// Resume as MainForm does it: the same Updater and the same todo list after the pause. The game exe, listed
+    /// first, is fetched last: a paused first install has none, so the window still offers to install.
     [Fact]
     public async Task PauseKeepsFinishedFilesAndNextApplyResumes()
     {
