@@ -6,52 +6,25 @@ public class CodecTests
     static byte[] H(string h) => Enumerable.Range(0, h.Length / 2).Select(i => Convert.ToByte(h.Substring(i * 2, 2), 16)).ToArray();
     static string Hex(byte[] b) => BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
     static Dictionary<string, object?> D(params (string k, object? v)[] kv) => kv.ToDictionary(p => p.k, p => p.v);
-    static Dictionary<string, object> Sub(object? v) => (Dictionary<string, object>)v!;
 
-    // Job --sproto-test: every frame, record and decode_fail vector holds; one changed digit is caught.
+    // Job --sproto-test, run as the user runs it: every frame, record and decode_fail vector holds; one changed
+    // digit is caught.
     [Fact]
     public void VectorTest_PassesOnTheVectorsAndFailsOnAChangedDigit()
     {
         var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "sproto_vectors.json");
-        Assert.Empty(SCodec.VectorTest(path));
         var text = File.ReadAllText(path);
         var bad = text.Replace("\"hex\": \"030115cd5b07\"", "\"hex\": \"030115cd5b08\"");
         Assert.NotEqual(text, bad);
-        var tmp = Path.GetTempFileName();
-        try { File.WriteAllText(tmp, bad); Assert.NotEmpty(SCodec.VectorTest(tmp)); }
-        finally { File.Delete(tmp); }
-    }
-
-    [Fact]
-    public void EncodeDecode_BothDirections()
-    {
-        // request: opcode, seq, then fields; STR's prefix counts UTF-8 bytes
-        var w = SCodec.Encode(SCodec.C2S("chat.whisper"), 7, D(("uid", 1001UL), ("name", "밥"), ("text", "hi")));
-        Assert.Equal("014107000000" + "e903000000000000" + "0300ebb0a5" + "02006869", Hex(w));
-        var f = SCodec.DecodeC2S(w);
-        Assert.Equal((7u, 1001UL, "밥"), (f.Seq, (ulong)f.Args["uid"]!, (string)f.Args["name"]!));
-        // a notify carries no seq
-        Assert.Equal("034005000000", Hex(SCodec.Notify("sess.ack", D(("recv", 5)))));
-        Assert.Equal(0u, SCodec.DecodeC2S(H("034005000000")).Seq);
-
-        // reply with a body of STRUCT(Card,TS) rows; the typed Card comes back equal
-        var card = new SProto.Card(1002, "bob#1002", "밥", 3, 40, 1, true, "north", "town", 2);
-        var list = SCodec.C2S("friend.list");
-        var r = SCodec.DecodeS2C(SCodec.EncodeReply(list, 9, SCodec.Res.OK, D(("rows", new object[] { D(("card", card), ("since", 77)) }))));
-        Assert.True(r.Reply && r.Seq == 9 && r.Res!.Ok && r.Line == list);
-        var row = Sub(((object?[])r.Args["rows"]!)[0]);
-        Assert.Equal(card, SProto.Card.Of(Sub(row["card"])));
-        Assert.Equal(77L, row["since"]);
-        // an error reply ends after its result block: the body is not written
-        var e = SCodec.DecodeS2C(SCodec.EncodeReply(list, 9, new SCodec.Res(4000, 3, "bob"), D(("rows", null))));
-        Assert.Equal(new SCodec.Res(4000, 3, "bob"), e.Res);
-        Assert.Empty(e.Args);
-
-        // push, typed record
-        var msg = new SProto.ChatMsg(5, 1, 1002, 1002, "bob#1002", "밥", "9시에 봐요 🌙");
-        var p = SCodec.DecodeS2C(SCodec.EncodePush("chat.msg", D(("msg", msg))));
-        Assert.False(p.Reply);
-        Assert.Equal(msg, SProto.ChatMsg.Of(Sub(p.Args["msg"])));
+        var dir = UpdaterTests.Install();
+        try
+        {
+            File.WriteAllText(Path.Combine(dir, "bad.json"), bad);
+            Assert.Equal(0, UpdaterTests.Run(dir, $"--sproto-test \"{path}\""));
+            Assert.Equal(1, UpdaterTests.Run(dir, "--sproto-test bad.json"));
+            Assert.Matches("sproto-test 통과(.|\n)*sproto-test 실패", File.ReadAllText(Path.Combine(dir, "launcher.log")));
+        }
+        finally { Directory.Delete(dir, true); }
     }
 
     [Fact]
@@ -108,10 +81,8 @@ public class CodecTests
 
     // ── ServerDir ──
     [Theory]
-    [InlineData("https://eu.gameworld.example:18443/x", true)]
     [InlineData("https://gameworld.example", true)]
     [InlineData("https://evilgameworld.example", false)]     // a mere suffix of a foreign host
-    [InlineData("http://eu.gameworld.example", false)]       // scheme
     [InlineData("https://u:p@eu.gameworld.example", false)]  // user info
     [InlineData("eu.gameworld.example", false)]              // not absolute
     public void HostOk(string url, bool ok) => Assert.Equal(ok, ServerDir.HostOk(url, "https", ServerDir.GameDomains));

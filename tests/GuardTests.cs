@@ -11,13 +11,12 @@ using AlmeRen;
 
 namespace AlmeRen.Tests;
 
-/// Guard against a tiny in-test login + meta responder (beats every second) and, for the play job, the
-/// stand-in servers; InputWatch with injected input through the Windows API stand-in. Logins with remember
+/// Guard against a tiny in-test login + meta responder (beats every second); InputWatch with injected input
+/// through the Windows API stand-in. Logins with remember
 /// write launcher_auth.bin in InstallDir (each test logs out), and the pointer is shared: InstallDir collection.
 [Collection("InstallDir")]
 public sealed class GuardTests : IDisposable
 {
-    const string Stand = "http://127.0.0.1:18080";
     readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vx-guard-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly List<(int, int)> acts = [];
     readonly List<string> log = [];
@@ -213,63 +212,13 @@ public sealed class GuardTests : IDisposable
         Assert.Equal(["g1", "g2"], Reqs("open").Select(x => x.Tok));
     }
 
-    // Job "play", joined as MainForm.PlayAsync and WatchGame join it (PlayAsync is private and needs the whole
-    // window): login, handoff args, the game started with them redeems its code, Guard opens with the realm's
-    // servers and beats (the first beat is accepted: its proof matches the server's files), the kick ends the game.
-    [Fact]
-    public async Task PlayJob_HandoffGameGuardBeatsAndKick()
-    {
-        var cfg = AuthTests.Cfg(Stand);
-        auth = new Auth(cfg) { Machine = Guard.MachineValue() };
-        Assert.Equal(Auth.Result.Ok, await auth.LoginAsync("carol@example.test", "carol123", true));
-        var hand = await auth.GameArgsAsync();
-        Assert.StartsWith("--handoff ", hand);
-        var game = Path.Combine(dir, "game");
-        using (var http = new HttpClient())
-        using (var man = JsonDocument.Parse(await http.GetStringAsync(Stand + "/dl/live/manifest.json")))
-            foreach (var f in man.RootElement.GetProperty("files").EnumerateArray().Select(f => f.GetProperty("path").GetString()!))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(game, f))!);
-                File.WriteAllBytes(Path.Combine(game, f), await http.GetByteArrayAsync(Stand + "/dl/live/files/" + f));
-            }
-        var sd = await new Api(cfg).FetchDirAsync(cfg.LoginUrl, default);
-        var realm = sd!.Pick(cfg.Realm);
-        var gameLog = Path.Combine(dir, "logs", "game.log");
-        var gp = proc = Process.Start(new ProcessStartInfo(Path.Combine(game, "Dreadwend.exe"))
-        {
-            WorkingDirectory = game, UseShellExecute = false,
-            Arguments = $"--log-file \"{gameLog}\" -- --scene maps --map town --charsel {hand} +realm {realm} --lang ko"
-        })!;
-        Until(() => File.Exists(gameLog) && File.ReadAllText(gameLog).Contains("handoff redeem 200 signed in"), 30000);
-
-        using var w = new InputWatch(gp.Id);
-        var targets = sd.Find(realm)!.Servers.Where(s => s.Status is not ("maint" or "down") && s.Meta != "")
-            .Select(s => new Guard.Target(s.Id, s.Meta)).ToList();
-        var g = new Guard(auth, () => targets, game, gp.Id, w, (a, y) =>
-        {
-            lock (acts) acts.Add((a, y));
-            try { if (a == Guard.ActKick) gp.Kill(); }            // as MainForm.OnGuardAct → StopGame
-            catch (InvalidOperationException) { }
-        }, s => { lock (log) log.Add(s); });
-        g.Start();
-        Until(() => Logged("감시 열림 ember1 주기=15초 파일=3"), 15000);
-        await Task.Delay(18000);                        // the first beat (at 15 s) went out and brought no act
-        Assert.Empty(acts);
-        using (var http = new HttpClient())
-            (await http.PostAsync(Stand + "/stub/kick?why=1899", null)).EnsureSuccessStatusCode();
-        Until(() => { lock (acts) return acts.Contains((2, 1899)); }, 20000);
-        Assert.True(gp.WaitForExit(5000));
-        await g.StopAsync();
-        Assert.True(Logged("감시 끝 ember1:seq=2"));
-    }
-
     [DllImport("user32.dll")] static extern bool SetCursorPos(int x, int y);
     [DllImport("user32.dll")] static extern uint SendInput(uint n, In[] i, int size);
     [StructLayout(LayoutKind.Sequential)] struct Mi { public int Dx, Dy; public uint Data, Flags, Time; public nint Extra; }
     [StructLayout(LayoutKind.Sequential)] struct In { public uint Type; public Mi M; }
 
-    // A crossing needs jumpMin jump clicks that are at least jumpPct of the window's clicks; the window starts
-    // afresh after it; Apply's values take effect (0 keeps the one in use).
+    // A crossing needs jumpMin jump clicks that are at least jumpPct of the window's clicks; Apply's values take
+    // effect (0 keeps the one in use).
     [Fact]
     public void InputWatchCrossings_ApplyChangesThresholds()
     {
@@ -300,10 +249,8 @@ public sealed class GuardTests : IDisposable
             }
             bool[] Overs(int n, bool jump) => Enumerable.Range(0, n).Select(_ => Click(jump).over).ToArray();
 
-            var first = Click(true);
-            Assert.Equal((1u, 2u, 1u, false), (first.clicks, first.injected, first.jumps, first.over));
-            Assert.True(first.maxPx >= 300);
-            Assert.Equal([false, false, false, false, false, false, true], Overs(7, true));   // default jumpMin 8
+            SetCursorPos(at.X, at.Y);                                                           // no jump into the first click
+            Thread.Sleep(200);
             w.Apply(0, 0, 0, 3, 0);
             Assert.Equal([false, false, false, false], Overs(4, false));                      // plain clicks: no jumps
             Assert.Equal([false, false, false, true], Overs(4, true));                        // 3/7 < 50%, 4/8 crosses

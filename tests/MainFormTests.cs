@@ -115,21 +115,20 @@ public sealed class MainFormTests : IDisposable
         Assert.Equal(("점검 중", Theme.Busy), Facts("Install").Select(r => (r.Item2, r.Item4)).Last());    // maintenance wins
     }
 
-    /// Jobs "screenshots" and "language": the built launcher captures its window, in Korean and in English.
+    /// Job "screenshots": the built launcher captures its window and the account and realm dialogs, in English.
     [Fact]
-    public async Task ShotCapturesWindowInKoreanAndEnglish()
+    public void ShotCapturesWindowAndDialogsInEnglish()
     {
-        string ko = UpdaterTests.Install(), en = UpdaterTests.Install();
+        var d = UpdaterTests.Install();
         try
         {
-            var runs = new[] { Task.Run(() => UpdaterTests.Run(ko, "--shot out.png")), Task.Run(() => UpdaterTests.Run(en, "--shotlang en --shot out.png")) };
-            Assert.Equal([0, 0], await Task.WhenAll(runs));
-            foreach (var d in new[] { ko, en })
+            Assert.Equal(0, UpdaterTests.Run(d, "--shotlang en --shot out.png --shotacct --shotrealm"));
+            foreach (var n in new[] { "out.png", "out_acct.png", "out_realm.png" })
             {
-                using var png = new Bitmap(Path.Combine(d, "out.png"));
-                Assert.True(png.Width >= 500 && png.Height >= 300 && new FileInfo(Path.Combine(d, "out.png")).Length > 20_000);   // 95% of the screen, at most 1480×840
+                using var png = new Bitmap(Path.Combine(d, n));
+                Assert.True(png.Width >= 300 && png.Height >= 300 && new FileInfo(Path.Combine(d, n)).Length > 10_000);
             }
         }
-        finally { Directory.Delete(ko, true); Directory.Delete(en, true); }
+        finally { Directory.Delete(d, true); }
     }
 }

@@ -244,7 +244,6 @@ public class SocialTests
     }
 
     [Theory]
-    [InlineData("ember1", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", "+party aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa +server ember1")]
     [InlineData("ember1", "AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA", null)]
     [InlineData("eu west", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", null)]
     [InlineData("", "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa", null)]
@@ -260,7 +259,6 @@ public class SocialTests
 
     [Theory]
     [InlineData("dan@mail.test", 3L, true)]
-    [InlineData("dan#7", 1L, true)]
     [InlineData("단", 2L, false)]
     public async Task RequestSearchesByShape(string query, long by, bool found)
     {

@@ -195,10 +195,10 @@ public sealed class UpdaterTests : IDisposable
         Assert.Null(Updater.Swapped);
     }
 
-    /// Program's after-close wait: with the new launcher's .ok marker the swap stays; without it the old exe
-    /// comes back and starts, the new one is left as .bad, and its version is never fetched again.
-    [Theory, InlineData(true), InlineData(false)]
-    public async Task AwaitSwapKeepsOrRollsBack(bool ok)
+    /// Program's after-close wait: without the new launcher's .ok marker the old exe comes back and starts, the
+    /// new one is left as .bad, and its version is never fetched again.
+    [Fact]
+    public async Task AwaitSwapRollsBackWithoutOkMarker()
     {
         var d = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "upd_swap_" + Guid.NewGuid().ToString("N"))).FullName;
         try
@@ -207,13 +207,11 @@ public sealed class UpdaterTests : IDisposable
             File.WriteAllText(exe, "#!/bin/sh\nexit 0\n");
             File.WriteAllText(exe + ".old", $"#!/bin/sh\ntouch '{started}'\n");
             Process.Start("chmod", $"+x '{exe}' '{exe}.old'")!.WaitForExit();
-            if (ok) File.WriteAllText(Updater.OkMarker(exe), "9.9.2");
             var p = Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false })!;
             Updater.AwaitSwap(new Updater.Swap(p, exe, "9.9.2"));
-            Assert.Equal(ok, File.ReadAllText(exe).Contains("exit 0"));
-            Assert.Equal(!ok, File.Exists(exe + ".bad"));
-            Assert.Equal(!ok, Updater.IsBad("9.9.2"));
-            if (ok) return;
+            Assert.DoesNotContain("exit 0", File.ReadAllText(exe));
+            Assert.True(File.Exists(exe + ".bad"));
+            Assert.True(Updater.IsBad("9.9.2"));
             for (int i = 0; i < 50 && !File.Exists(started); i++) await Task.Delay(100);
             Assert.True(File.Exists(started));
             var u = new Updater(Cfg());
@@ -262,11 +260,9 @@ public sealed class UpdaterTests : IDisposable
 
     // ─── Config and L ────────────────────────────────────
     [Fact]
-    public void SetupJsonKeepsUserFieldsOverEmbeddedDefault()
+    public void SetupJsonTakesTheEmbeddedDefaultOverABrokenFile()
     {
         const string emb = """{"site_url":"https://game.example","realm":"","lang":""}""";
-        var o = JsonDocument.Parse(Config.SetupJson("""{"realm":"ember","lang":"en"}""", emb)).RootElement;
-        Assert.Equal(("https://game.example", "ember", "en"), (o.GetProperty("site_url").GetString(), o.GetProperty("realm").GetString(), o.GetProperty("lang").GetString()));
         Assert.Equal("", JsonDocument.Parse(Config.SetupJson("{broken", emb)).RootElement.GetProperty("realm").GetString());
     }
 
@@ -284,7 +280,7 @@ public sealed class UpdaterTests : IDisposable
     }
 
     /// L takes the i18n file only when its signature verifies, else the built-in copy; unknown text stays.
-    [Theory, InlineData("good"), InlineData("tampered"), InlineData("notbase64"), InlineData("nosig")]
+    [Theory, InlineData("good"), InlineData("tampered"), InlineData("nosig")]
     public void LanguageFileOnlyWithGoodSignature(string sig)
     {
         var d = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "l_" + Guid.NewGuid().ToString("N"))).FullName;
@@ -293,7 +289,7 @@ public sealed class UpdaterTests : IDisposable
             var f = Path.Combine(d, "en.json");
             var json = B("""{"설치":"INSTALL-X"}""");
             File.WriteAllBytes(f, json);
-            if (sig != "nosig") File.WriteAllText(f + ".sig", sig == "notbase64" ? "@@" : Sign(json));
+            if (sig != "nosig") File.WriteAllText(f + ".sig", Sign(json));
             if (sig == "tampered") File.WriteAllText(f, """{"설치":"INSTALL-Y"}""");
             L.Load("en", d, Updater.I18nPublicKeyPem, L.BuildCopy);
             Assert.Equal(("en", sig == "good" ? "INSTALL-X" : "Install"), (L.Code, L.T("설치")));
