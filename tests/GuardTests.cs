@@ -12,8 +12,8 @@ using AlmeRen;
 namespace AlmeRen.Tests;
 
 /// Guard against a tiny in-test login + meta responder (beats every second); InputWatch with injected input
-/// through the Windows API stand-in. Logins with remember
-/// write launcher_auth.bin in InstallDir (each test logs out), and the pointer is shared: InstallDir collection.
+/// through the Windows API stand-in. Logins with remember write launcher_auth.bin in InstallDir (each test logs
+/// out), and the pointer is shared: InstallDir collection.
 [Collection("InstallDir")]
 public sealed class GuardTests : IDisposable
 {

@@ -32,7 +32,7 @@ public sealed class JobTests : IDisposable
         L.Load("ko", "", "", L.BuildCopy);
     }
 
-    static string Json(string dl = Stand + "/dl") =>
+    internal static string Json(string dl = Stand + "/dl") =>
         $$"""{"site_url":"{{Stand}}","api_url":"{{Stand}}","login_url":"{{Stand}}","dl_url":"{{dl}}","branch":"live"}""";
     static Config Cfg() { File.WriteAllText(UserJson, Json()); return Config.Load(); }
 

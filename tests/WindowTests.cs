@@ -24,7 +24,7 @@ public sealed class WindowTests : IDisposable
 
     public WindowTests()
     {
-        File.WriteAllText(UserJson, $$"""{"site_url":"{{Stand}}","api_url":"{{Stand}}","login_url":"{{Stand}}","dl_url":"{{Stand}}/dl","branch":"live"}""");
+        File.WriteAllText(UserJson, JobTests.Json());
         if (Directory.Exists(Game)) Directory.Delete(Game, true);
     }
 
@@ -81,7 +81,7 @@ public sealed class WindowTests : IDisposable
         var h = ((IEnumerable)Get("hits")!).Cast<object>().Last(x => (string)x.GetType().GetProperty("Key")!.GetValue(x)! == key);
         ((Action)h.GetType().GetProperty("Click")!.GetValue(h)!)();
     });
-    /// An item of the context menus the window opened, newest first (Mono lists every tool strip in ToolStripManager).
+    /// The item with this text in the newest context menu that holds one (Mono lists every tool strip in ToolStripManager).
     ToolStripItem Item(string text) => On(() => ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!
         .GetValue(null)!).Select(w => w.Target).OfType<ContextMenuStrip>().SelectMany(m => m.Items.Cast<ToolStripItem>()).Last(i => i.Text == text));
     string LogSince() { using var s = new FileStream(Log.File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); s.Position = logAt; return new StreamReader(s).ReadToEnd(); }
