@@ -61,7 +61,7 @@ public sealed class WindowTests : IDisposable
             pump.CreateControl();
             SynchronizationContext.SetSynchronizationContext(new Posts(pump));
             f = new MainForm(Config.Load(), tray);
-            f.HandleCreated += (_, _) => up.Set();
+            f.HandleCreated += (_, _) => f.BeginInvoke(new Action(up.Set));     // once its loop runs, the first show done
             Application.Run(f);
         });
         ui.SetApartmentState(ApartmentState.STA);
