@@ -210,7 +210,7 @@ sealed partial class Guard {
             .GroupBy(x => x.Id).Select(g => g.First()).Take(MaxServers).ToList();
         // A session is dropped when its Id and Meta pair is no longer wanted. A fresh session for
         // the same Id can be added in the same pass.
-        var gone = sessions.Where(s => !want.Any(w => w.Id == s.Id && w.Meta == s.Meta)).ToList();
+        var gone = sessions.Where(s => !want.Any(w => w.Id == s.Id && w.Meta.TrimEnd('/') == s.Meta)).ToList();
         foreach (var s in gone) sessions.Remove(s);
         foreach (var w in want.Where(w => !sessions.Any(s => s.Id == w.Id))) {
             sessions.Add(new Session { Id = w.Id, Meta = w.Meta.TrimEnd('/'), Due = DateTime.MinValue });

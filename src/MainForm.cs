@@ -276,7 +276,7 @@ public sealed partial class MainForm : Form
         var h = Hov(key);
         Gfx.Fill(g, r, 2, on ? Color.FromArgb(18, 255, 255, 255) : Theme.Well);
         Gfx.Border(g, r, 2, on ? Color.FromArgb(56, 255, 255, 255) : h ? Theme.Edge2 : Theme.Edge);
-        if (on) g.FillRectangle(new SolidBrush(Theme.GoldHi), r.X + 1, r.Bottom - 3, r.Width - 2, 2);
+        if (on) using (var b = new SolidBrush(Theme.GoldHi)) g.FillRectangle(b, r.X + 1, r.Bottom - 3, r.Width - 2, 2);
         Gfx.Text(g, text, GM(13), on || h ? Theme.Tx : Theme.Tx2, r.X + 12, r.Y, w1 + 4, 32);
         if (n != "") Gfx.Text(g, n, GM(10.5f), Theme.Tx3, r.X + 12 + w1 + 8, r.Y, w2 + 4, 32);
         Add(r, key, click);
@@ -318,7 +318,7 @@ public sealed partial class MainForm : Form
             // Clipping to the rounded card keeps the banner and fade inside its corners, and Save
             // and Restore undo the clip.
             var s = g.Save(); g.SetClip(clip, CombineMode.Intersect);
-            g.FillRectangle(new SolidBrush(Color.FromArgb(14, 13, 11)), feat);
+            using (var b = new SolidBrush(Color.FromArgb(14, 13, 11))) g.FillRectangle(b, feat);
             if (banner != null)
             {
                 // The banner is scaled to 130% of the card width at its aspect ratio and shifted
@@ -370,7 +370,7 @@ public sealed partial class MainForm : Form
                     // Bars are right-aligned with a 23 px pitch; with four items, bar 3 spans from
                     // Right - 32 to Right - 14.
                     var bar = new RectangleF(feat.Right - 14 - (recent.Count - i) * 23 + 5, feat.Bottom - 15, 18, 3);
-                    g.FillRectangle(new SolidBrush(i == featIdx ? Theme.GoldHi : Color.FromArgb(51, 255, 255, 255)), bar);
+                    using (var b = new SolidBrush(i == featIdx ? Theme.GoldHi : Color.FromArgb(51, 255, 255, 255))) g.FillRectangle(b, bar);
                     // The copy is needed because a for-loop variable is shared, so every lambda
                     // would otherwise see the final i.
                     int i2 = i;
@@ -393,7 +393,7 @@ public sealed partial class MainForm : Form
         {
             var r = new RectangleF(x0, yy, x1 - x0, 42);
             var key = "row" + n0++;
-            if (Hov(key)) g.FillRectangle(new SolidBrush(Color.FromArgb(10, 255, 255, 255)), r);
+            if (Hov(key)) using (var b = new SolidBrush(Color.FromArgb(10, 255, 255, 255))) g.FillRectangle(b, r);
             var (t, bg, fc) = KindTag(n.Kind);
             Gfx.Tag(g, new RectangleF(r.X + 6, r.Y + 11, 52, 20), t, GM(11), bg, fc);
             var ds = DateText(n.At); var dw = ds == "" ? 0 : Gfx.Width(g, ds, GM(11)) + 4;
@@ -439,7 +439,7 @@ public sealed partial class MainForm : Form
             yy = r.Bottom + 8;
             foreach (var (t, j) in Gfx.Wrap(g, n.Body, GM(13), x1 - x0 - 14).Take(6).Select((t, j) => (t, j)))
             {
-                if (j == 0) g.FillRectangle(new SolidBrush(Theme.Gold), x0 + 2, yy + 4 + 7.5f, 4, 4);
+                if (j == 0) using (var b = new SolidBrush(Theme.Gold)) g.FillRectangle(b, x0 + 2, yy + 4 + 7.5f, 4, 4);
                 Gfx.Text(g, t, GM(13), Theme.Tx, x0 + 14, yy + 4, x1 - x0 - 14, 19.5f);
                 yy += 19.5f;
             }

@@ -179,7 +179,7 @@ public sealed partial class MainForm {
         float fh = r.Height;
         if (lang == "ko") {
             // 흰 바탕 + 빨강·파랑 태극 + 네 귀 괘
-            g.FillRectangle(new SolidBrush(Color.FromArgb(A(0xFF), 0xFA, 0xFA, 0xFA)), r);
+            using (var b = new SolidBrush(Color.FromArgb(A(0xFF), 0xFA, 0xFA, 0xFA))) g.FillRectangle(b, r);
             float fcx = r.X + r.Width / 2, fcy = r.Y + r.Height / 2;
             // The ko branch works in a frame centered on the flag and rotated by atan(2/3) ≈
             // 33.7°, the diagonal of a 3:2 box, which matches FlagW's 1.5 ratio. Two half-discs of
@@ -188,14 +188,15 @@ public sealed partial class MainForm {
             float R = fh / 4;                        // 태극 반지름 = fh/4
             var red = Color.FromArgb(A(0xFF), 0xCD, 0x2E, 0x3A);
             var blue = Color.FromArgb(A(0xFF), 0x00, 0x47, 0xA0);
+            using var rb = new SolidBrush(red); using var bb = new SolidBrush(blue);
             double ang = Math.Atan2(2, 3) * 180 / Math.PI;
             var old = g.Save();
             g.TranslateTransform(fcx, fcy);
             g.RotateTransform((float)ang);
-            g.FillPie(new SolidBrush(red), -R, -R, R * 2, R * 2, 180, 180);
-            g.FillPie(new SolidBrush(blue), -R, -R, R * 2, R * 2, 0, 180);
-            g.FillEllipse(new SolidBrush(red), 0, -R / 2, R, R);
-            g.FillEllipse(new SolidBrush(blue), -R, -R / 2, R, R);
+            g.FillPie(rb, -R, -R, R * 2, R * 2, 180, 180);
+            g.FillPie(bb, -R, -R, R * 2, R * 2, 0, 180);
+            g.FillEllipse(rb, 0, -R / 2, R, R);
+            g.FillEllipse(bb, -R, -R / 2, R, R);
             g.Restore(old);
             using (var bk = new Pen(Color.FromArgb(A(0xFF), 0x14, 0x14, 0x14), Math.Max(0.8f, fh * 0.045f)))
                 foreach (var (sx, sy) in new[] { (-1, -1), (1, 1), (1, -1), (-1, 1) }) {
@@ -219,11 +220,11 @@ public sealed partial class MainForm {
             // paints over the overlap.
             float bh = fh / 13;
             for (int i = 0; i < 13; i++)
-                g.FillRectangle(new SolidBrush(i % 2 == 0 ? Color.FromArgb(A(0xFF), 0xB2, 0x22, 0x34) : Color.FromArgb(A(0xFF), 0xFA, 0xFA, 0xFA)), r.X, r.Y + i * bh, r.Width, bh + 0.5f);
+                using (var b = new SolidBrush(i % 2 == 0 ? Color.FromArgb(A(0xFF), 0xB2, 0x22, 0x34) : Color.FromArgb(A(0xFF), 0xFA, 0xFA, 0xFA))) g.FillRectangle(b, r.X, r.Y + i * bh, r.Width, bh + 0.5f);
             // The canton covers 40% of the width and the top seven stripes. It holds a 4×3 grid of
             // white dots at fixed fractions of its size, each at least 1 px wide.
             var cb = new RectangleF(r.X, r.Y, r.Width * 0.4f, bh * 7);
-            g.FillRectangle(new SolidBrush(Color.FromArgb(A(0xFF), 0x3C, 0x3B, 0x6E)), cb);
+            using (var b = new SolidBrush(Color.FromArgb(A(0xFF), 0x3C, 0x3B, 0x6E))) g.FillRectangle(b, cb);
             using var st = new SolidBrush(Color.FromArgb(A(0xFF), 0xFA, 0xFA, 0xFA));
             float s = Math.Max(1, fh * 0.060f);
             for (int rw = 0; rw < 4; rw++)

@@ -206,7 +206,7 @@ sealed class SetupForm : Form
             g.DrawImage(bg, (W - bw) * 0.35f, (H - bh) / 2f, bw, bh);
         }
         // The splash gets a lighter overlay value (0.45) than the other screens (0.62).
-        g.FillRectangle(new SolidBrush(Blk(step == Step.Splash ? 0.45f : 0.62f)), 0, 0, W, H);
+        using (var b = new SolidBrush(Blk(step == Step.Splash ? 0.45f : 0.62f))) g.FillRectangle(b, 0, 0, W, H);
         using (var vb = new System.Drawing.Drawing2D.LinearGradientBrush(new RectangleF(0, 161, W, 200), Blk(0), Blk(0.85f), 90))
             g.FillRectangle(vb, 0, 162, W, 198);
         using (var p = new Pen(Edge)) g.DrawRectangle(p, 0, 0, W - 1, H - 1);
@@ -258,11 +258,11 @@ sealed class SetupForm : Form
         }
         Gfx.Text(g, L.T("게임 런처"), F(0, 13), Color.FromArgb((int)(255 * k), Tx2), 0, 212, W, 18, StringAlignment.Center);
         var track = new RectangleF(220, 314, 120, 2);                 // 가운데 띠
-        g.FillRectangle(new SolidBrush(Color.FromArgb(40, 255, 255, 255)), track);
+        using (var b = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) g.FillRectangle(b, track);
         // tt cycles from 0 to 1. The 36 px slider travels 84 px, so at 600 ms it starts at x = 220
         // + 42 = 262.
         float tt = (clock.ElapsedMilliseconds % 1200) / 1200f;         // 1.2초 주기
-        g.FillRectangle(new SolidBrush(GoldHi), track.X + (track.Width - 36) * tt, track.Y, 36f, 2f);
+        using (var b = new SolidBrush(GoldHi)) g.FillRectangle(b, track.X + (track.Width - 36) * tt, track.Y, 36f, 2f);
     }
 
     static void Logo(Graphics g, float x, float y, float h, float a = 1)
@@ -287,7 +287,7 @@ sealed class SetupForm : Form
     {
         var r = new RectangleF(W - 46, 0, 46, 34);
         bool hov = hover == "x";
-        if (hov) g.FillRectangle(new SolidBrush(Theme.Red), r);              // 붉음은 닫기에만
+        if (hov) using (var b = new SolidBrush(Theme.Red)) g.FillRectangle(b, r);              // 붉음은 닫기에만
         Gfx.Icon(g, Ico.Close, r.X + 23, r.Y + 17, 13, hov ? Color.White : Tx3, 1.8f);
         // The key "x" is what the hover comparison above matches.
         hits.Add((r, "x", () => Close()));
@@ -449,7 +449,7 @@ sealed class SetupForm : Form
             installed = exe;
 
             if (sw.ElapsedMilliseconds < 900)            // 아무것도 보여 주지 않는 80ms 는 오류로 읽힌다
-                await Task.Delay(900 - (int)sw.ElapsedMilliseconds);
+                await Task.Delay(Math.Max(0, 900 - (int)sw.ElapsedMilliseconds));
             step = Step.Done;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)

@@ -195,7 +195,7 @@ public sealed partial class SocialNet : IDisposable
         Next next = Next.Resume;
         while (!ct.IsCancellationRequested)
         {
-            Set(State.Connecting);
+            lock (lk) { if (ct.IsCancellationRequested) break; Set(State.Connecting); }
             (Next next, int wait, bool wasReady) r;
             // The first flag is true only for FreshHello and the second for anything except
             // Resume; any other exception counts as a plain drop that resumes after a backoff

@@ -103,13 +103,13 @@ public sealed class GuardTests : IDisposable
     }
 
     /// Guard joined as MainForm.WatchGame joins it: the signed-in Auth, the target list, the game folder and pid.
-    async Task<Guard> Run(Func<string, JsonElement, int, (int, string)?> on, InputWatch? w = null)
+    async Task<Guard> Run(Func<string, JsonElement, int, (int, string)?> on, InputWatch? w = null, string metaEnd = "")
     {
         fake = new Fake { On = on };
         auth = new Auth(AuthTests.Cfg(fake.Url));
         Assert.Equal(Auth.Result.Ok, await auth.LoginAsync("u", "p", true));
         proc = Process.Start("sleep", "60")!;
-        var g = new Guard(auth, () => [new Guard.Target("s1", fake.Url)], dir, proc.Id, w,
+        var g = new Guard(auth, () => [new Guard.Target("s1", fake.Url + metaEnd)], dir, proc.Id, w,
             (a, y) => { lock (acts) acts.Add((a, y)); }, s => { lock (log) log.Add(s); });
         g.Start();
         return g;
@@ -189,11 +189,12 @@ public sealed class GuardTests : IDisposable
     }
 
     // act 1 warns and beats go on; act 2 (kick) reaches onAct and ends the session: no more beats, no reopen, no close.
+    // The meta address ends with a slash: the session is kept from pass to pass all the same.
     [Fact]
     public async Task WarnAndKickReachOnAct_KickEndsTheSession()
     {
         var g = await Run((p, b, n) => p.EndsWith("beat")
-            ? (200, Seq(b) == 1 ? """{"nonce":"N1","act":1,"why":1816}""" : """{"act":2,"why":1813}""") : null);
+            ? (200, Seq(b) == 1 ? """{"nonce":"N1","act":1,"why":1816}""" : """{"act":2,"why":1813}""") : null, null, "/");
         Until(() => { lock (acts) return acts.Count >= 2; });
         await Task.Delay(2500);
         await g.StopAsync();
