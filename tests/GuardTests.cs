@@ -194,7 +194,7 @@ public sealed class GuardTests : IDisposable
     public async Task WarnAndKickReachOnAct_KickEndsTheSession()
     {
         var g = await Run((p, b, n) => p.EndsWith("beat")
-            ? (200, Seq(b) == 1 ? """{"nonce":"N1","act":1,"why":1816}""" : """{"act":2,"why":1813}""") : null, null, "/");
+            ? (200, Seq(b) == 1 ? """{"nonce":"N1","act":1,"why":1816}""" : """{"act":2,"why":1813}""") : null, metaEnd: "/");
         Until(() => { lock (acts) return acts.Count >= 2; });
         await Task.Delay(2500);
         await g.StopAsync();
