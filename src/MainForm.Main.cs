@@ -156,7 +156,7 @@ public sealed partial class MainForm
     private void RefreshTray()
     {
         if (IsDisposed) return;     // 달리던 백그라운드 작업이 나중에 불러도 이미 없어진 메뉴를 건드리지 않는다
-        trayPlay.Enabled = CurPhase == Phase.Play && !loggingIn && reinstall != true
+        trayPlay.Enabled = CurPhase == Phase.Play && !loggingIn && !reinstall
                            && st?.Maintenance != true;
         Invalidate();
     }
@@ -167,7 +167,7 @@ public sealed partial class MainForm
     private async Task PlayAsync(string party = null, string partyServer = null)
     {
         var path = upd.GameExe(man);
-        if (CurPhase != Phase.Play || loggingIn || reinstall == true
+        if (CurPhase != Phase.Play || loggingIn || reinstall
             || st?.Maintenance == true || !File.Exists(path)) return;
         loggingIn = true;
         SetNote("", false);
@@ -193,9 +193,7 @@ public sealed partial class MainForm
                 }
                 args = $"{args} {t}";
                 // 초대받은 서버의 realm을 알면 그곳으로, 모르면 기본 realm으로 실행한다
-                string srealm = partyServer != null ? dir?.RealmOf(partyServer) : null;
-                if (srealm == null) srealm = cfg.Realm;
-                realm = srealm;
+                realm = (partyServer != null ? dir?.RealmOf(partyServer) : null) ?? cfg.Realm;
                 if (realm != "") args = $"{args} +realm {realm}";
             }
             if (party != null) args = $"{args} {party}";
@@ -233,7 +231,7 @@ public sealed partial class MainForm
     /// <summary>지금 런처로는 못 받는다는 걸 드러낸다 — 조용히 다운로드만 재시도하지 않는다.</summary>
     private void NeedReinstall(string why)
     {
-        if (reinstall != true) SocialLog("런처 다시 받기 필요 사유=" + why);
+        if (!reinstall) SocialLog("런처 다시 받기 필요 사유=" + why);
         reinstall = true;
         SetNote(L.T("이 런처로는 업데이트할 수 없습니다. 홈페이지에서 런처를 새로 받아 주세요."), true);
     }
@@ -521,7 +519,7 @@ public sealed partial class MainForm
             if (game == null || game.HasExited || blockNote != null) return;
             var msg = GuardWhy(why);
             var screen = WarnToast.Of(game);
-            if (act == 2) StopGame(msg, "guard " + why);    // 2: 게임을 끝낸다
+            if (act == Guard.ActKick) StopGame(msg, "guard " + why);
             if (!guardToasted.Add(why)) return;                 // 같은 까닭으로는 한 판에 한 번만
             System.Media.SystemSounds.Exclamation.Play();
             new WarnToast(msg, screen).Show();

@@ -50,8 +50,8 @@ public sealed partial class MainForm
     private static void SocialLog(string line) => Log.W(line);
 
     private Roster MakeRoster() =>
-        social.Loaded ? new Roster(FriendsOf(0), FriendsOf(2), FriendsOf(1),
-                                   FriendsOf(3), social.Invites()) : roster;
+        social.Loaded ? new Roster(FriendsOf(SProto.SocialRel.Friend), FriendsOf(SProto.SocialRel.Recv), FriendsOf(SProto.SocialRel.Sent),
+                                   FriendsOf(SProto.SocialRel.Blocked), social.Invites()) : roster;
 
     private static string InviteName(Social.Invite i) => i.From.Char != "" ? i.From.Char : i.From.Tag;
 

@@ -72,20 +72,20 @@ public sealed partial class MainForm {
         // status give 48+80+14+52+14 = 208. When signed out it is a centered label at least 96
         // wide.
         string online = logged ? L.T("온라인") : "";
-        float nameW2 = Math.Min(140, Gfx.Width(g, who, GMB(13)));
+        float nameW = Math.Min(140, Gfx.Width(g, who, GMB(13)));
         float onW = online == "" ? 0 : 12f + Gfx.Width(g, online, GM(11));
-        float acctW = logged ? 48 + nameW2 + (online == "" ? 0 : 14 + onW) + 14 : Math.Max(96, 22 + nameW2 + 22);
+        float acctW = logged ? 48 + nameW + (online == "" ? 0 : 14 + onW) + 14 : Math.Max(96, 22 + nameW + 22);
         var acctR = new RectangleF(bellR.X - 8 - acctW, irTop, acctW, 42);
         bool hAcct = Hov("t_acct");
         Gfx.Fill(g, acctR, 3, hAcct ? Color.FromArgb(15, 255, 255, 255) : Theme.Well);
         Gfx.Border(g, acctR, 3, hAcct ? Color.FromArgb(153, 201, 163, 107) : Theme.Edge);
         if (logged) {
             Gfx.Portrait(g, null, new RectangleF(acctR.X + 6, irTop + 5, 32, 32), Theme.GoldHi, Initial(who));
-            Gfx.Text(g, who, GMB(13), Theme.Tx, acctR.X + 48, irTop + 12, nameW2 + 4, 18);
+            Gfx.Text(g, who, GMB(13), Theme.Tx, acctR.X + 48, irTop + 12, nameW + 4, 18);
         }
         else Gfx.Text(g, who, GMB(13), Theme.Tx, acctR.X, irTop + 12, acctR.Width, 18, StringAlignment.Center);
         if (online != "") {
-            float nx = acctR.X + 48 + nameW2 + 14;
+            float nx = acctR.X + 48 + nameW + 14;
             Gfx.Fill(g, new RectangleF(nx, irTop + 17.5f, 7, 7), 1, Theme.Ok);
             Gfx.Text(g, online, GM(11), Theme.Ok, nx + 12, irTop + 13, onW, 16);
         }
@@ -111,11 +111,11 @@ public sealed partial class MainForm {
         Add(langBtn, "lang_btn", () => { langOpen = !langOpen; Invalidate(); }, L.T("언어"));
 
         // 게임 탭
-        float rnX = x;
+        float tabX = x;
         // The only real game tab is drawn selected: a gold gradient fill, a border, and a 3 px
         // accent bar on its left edge.
-        float rnY = 42;
-        var g0 = new RectangleF(rnX, rnY, 140, 52);
+        float tabY = 42;
+        var g0 = new RectangleF(tabX, tabY, 140, 52);
         using (var gg = new Drawing2D.LinearGradientBrush(new RectangleF(g0.X, g0.Y - 1, g0.Width, g0.Height + 2),
             Color.FromArgb(41, 201, 163, 107), Color.FromArgb(10, 201, 163, 107), 90f))
         using (var gp = Gfx.Round(g0, 3)) { g.FillPath(gg, gp); }
@@ -126,28 +126,28 @@ public sealed partial class MainForm {
         Gfx.Text(g, L.T("드레드웬드"), GM(10.5f), Theme.Tx2, g0.X + 14, g0.Y + 33, 120, 12);
         Add(g0, "g_dw");
 
-        x = rnX + 146;
+        x = tabX + 146;
         // 다른 게임 자리 — 점선 빈 칸
         float maxR = langBtn.X - 16;
         // Adds up to three dashed placeholder tabs, 146 px apart. One is added only if the tab, a
         // 6 px gap and the 52 px add button still fit before maxR. Each holds three small dots
         // centered on the tab.
         for (int i = 0; i < 3 && x + 140 + 6 + 52 <= maxR; i++) {
-            var r = new RectangleF(x, rnY, 140, 52);
+            var r = new RectangleF(x, tabY, 140, 52);
             Gfx.Fill(g, r, 3, Gfx.Blk(0.20f));
             Gfx.Border(g, r, 3, Color.FromArgb(36, 255, 255, 255), 1f, Drawing2D.DashStyle.Dash);
             using (var dot = new SolidBrush(Color.FromArgb(46, 255, 255, 255)))
                 for (int d = -1; d <= 1; d++)
-                    g.FillEllipse(dot, r.X + 70 + d * 8.25f - 1.83f, rnY + 24.17f, 3.66f, 3.66f);
+                    g.FillEllipse(dot, r.X + 70 + d * 8.25f - 1.83f, tabY + 24.17f, 3.66f, 3.66f);
             x += 146;
         }
         // If even the add button no longer fits, it is left out.
         if (x + 52 > maxR) return;
 
-        var plus = new RectangleF(x, rnY, 52, 52);
+        var plus = new RectangleF(x, tabY, 52, 52);
         Gfx.Fill(g, plus, 3, Theme.Well);
         Gfx.Border(g, plus, 3, Theme.Edge);
-        Gfx.Icon(g, Gfx.Ico.Plus, plus.X + 26, rnY + 26, 16, Theme.Tx2);
+        Gfx.Icon(g, Gfx.Ico.Plus, plus.X + 26, tabY + 26, 16, Theme.Tx2);
         // The add button gets a null action, so it has a tooltip but is never clickable.
         Add(plus, "g_add", null, L.T("게임 추가"));
     }
@@ -203,14 +203,14 @@ public sealed partial class MainForm {
                     // Each corner group sits 0.43·fh from the center along the diagonal, with the
                     // signs choosing the quadrant. Its bars are rotated to ±ang depending on
                     // whether sx and sy agree. Each group is three vertical bars 2·blk long,
-                    // spaced gbEd apart.
+                    // spaced barGap apart.
                     float off = fh * 0.43f;
                     var gs = g.Save();
                     g.TranslateTransform(fcx + sx * off * (float)Math.Cos(Math.Atan2(2, 3)), fcy + sy * off * (float)Math.Sin(Math.Atan2(2, 3)));
                     g.RotateTransform(sx * sy > 0 ? (float)ang : -(float)ang);
-                    float blk = fh * 0.125f, gbEd = fh * 0.065f;
+                    float blk = fh * 0.125f, barGap = fh * 0.065f;
                     for (int qi = -1; qi <= 1; qi++)
-                        g.DrawLine(bk, (qi * gbEd), -blk, qi * gbEd, blk);
+                        g.DrawLine(bk, qi * barGap, -blk, qi * barGap, blk);
                     g.Restore(gs);
                 }
         }
@@ -242,7 +242,7 @@ public sealed partial class MainForm {
 
         // Width is at least 168, right-aligned with the language button, 6 px below it. The height
         // works out to 8 + 38 per language, for example 84 with two languages.
-        var wrap = new RectangleF(langBtn.Right - w, langBtn.Bottom + 6, w, 8 + itemH * L.Langs.Length + 8 - 8);
+        var wrap = new RectangleF(langBtn.Right - w, langBtn.Bottom + 6, w, 8 + itemH * L.Langs.Length);
         Gfx.Plate(g, wrap, null, null, 8, 24, 0.6f);
         Add(wrap, "lang_list");
         float ly = wrap.Y + 4;
@@ -316,29 +316,29 @@ public sealed partial class MainForm {
         // progress row at 675. Facts, rule, subtitle and title follow at 660, 645, 612 and 558, or
         // at 617, 602, 569 and 515 while downloading, so the progress bar pushes the whole block
         // up by 43.
-        float p16 = 794, p17 = p16 - 12 - 64, p18 = p17 - 14 - 29;
-        float p19 = (down ? p18 : p17) - 22 - 36, p20 = p19 - 14 - 1, p21 = p20 - 16 - 17, p22 = p21 - 6 - 48;
-        Gfx.TextShadow(g, "Dreadwend", GMB(40), Theme.Tx, 40, p22, 420, 48, 2, 12, 0.9f);
-        Gfx.Text(g, L.T("세션형 멀티플레이 액션 RPG"), GM(14), Theme.Tx2, 40, p21, 420, 17);
+        float statusY = 794, buttonY = statusY - 12 - 64, barY = buttonY - 14 - 29;
+        float factsY = (down ? barY : buttonY) - 22 - 36, ruleY = factsY - 14 - 1, subtitleY = ruleY - 16 - 17, titleY = subtitleY - 6 - 48;
+        Gfx.TextShadow(g, "Dreadwend", GMB(40), Theme.Tx, 40, titleY, 420, 48, 2, 12, 0.9f);
+        Gfx.Text(g, L.T("세션형 멀티플레이 액션 RPG"), GM(14), Theme.Tx2, 40, subtitleY, 420, 17);
 
-        using (var ls = new Drawing2D.LinearGradientBrush(new RectangleF(39, p20, 382, 1),
+        using (var ls = new Drawing2D.LinearGradientBrush(new RectangleF(39, ruleY, 382, 1),
             Color.FromArgb(153, 201, 163, 107), Color.FromArgb(0, 201, 163, 107), 0f))
-            g.FillRectangle(ls, 40, p20, 380, 1);
+            g.FillRectangle(ls, 40, ruleY, 380, 1);
 
         float lx = 40;
         // Facts go left to right. Each column is as wide as the wider of its key and value, plus
         // 40. A non-empty pip adds a 7 px dot and shifts the value right by 12.
         foreach (var (k, v, col, pip) in Facts(ph)) {
             float kw = Gfx.Width(g, k, GM(11)), vw = Gfx.Width(g, v, GMB(14)) + (pip != Color.Empty ? 12 : 0);
-            Gfx.Text(g, k, GM(11), Theme.Tx2, lx, p19, kw + 4, 13);
+            Gfx.Text(g, k, GM(11), Theme.Tx2, lx, factsY, kw + 4, 13);
             float vx = lx;
-            if (pip != Color.Empty) { Gfx.Fill(g, new RectangleF(vx, p19 + 19 + 4.5f, 7, 7), 1, pip); vx += 12; }
-            Gfx.Text(g, v, GMB(14), col, vx, p19 + 19, vw + 4, 17);
+            if (pip != Color.Empty) { Gfx.Fill(g, new RectangleF(vx, factsY + 19 + 4.5f, 7, 7), 1, pip); vx += 12; }
+            Gfx.Text(g, v, GMB(14), col, vx, factsY + 19, vw + 4, 17);
             // The realm fact is found by comparing against the translated label. Its hit box
             // covers the key and value, 40 px tall. It is clickable only when RealmClickable is
             // true, but it always gets a tooltip.
             if (k == L.T("렐름")) {      // 렐름 항목은 클릭 영역과 툴팁을 둔다
-                var hit = new RectangleF(lx - 4, p19 - 2, Math.Max(kw, vw) + 8, 40);
+                var hit = new RectangleF(lx - 4, factsY - 2, Math.Max(kw, vw) + 8, 40);
                 Add(hit, "realm", RealmClickable() ? RealmClick : null, RealmTip());
             }
             lx += Math.Max(kw, vw) + 40;
@@ -348,7 +348,7 @@ public sealed partial class MainForm {
         if (down) {
             // frac is clamped to 0..1 for both the bar and the label. The fill is inset 1 px and
             // skipped below 3 px. The percent is truncated, so 0.999 shows 99%.
-            var pb = new RectangleF(40, p18, 420, 8);
+            var pb = new RectangleF(40, barY, 420, 8);
             Gfx.Fill(g, pb, 2, Gfx.Blk(0.55f));
             Gfx.Border(g, pb, 2, Theme.Edge);
             float fw = (float)(420 * Math.Clamp(frac, 0, 1));
@@ -356,9 +356,9 @@ public sealed partial class MainForm {
                 var fill = new RectangleF(pb.X + 1, pb.Y + 1, fw - 2, 6);
                 Gfx.VGrad(g, fill, 1, Theme.RedHi, Theme.Red);
             }
-            Gfx.Text(g, progText, GM(11.5f), Theme.Tx2, 40, p18 + 15, 360, 14);
+            Gfx.Text(g, progText, GM(11.5f), Theme.Tx2, 40, barY + 15, 360, 14);
             Gfx.Text(g, $"{(int)(Math.Clamp(frac, 0, 1) * 100)}%", GMB(11.5f), Theme.Tx,
-                400, p18 + 15, 60, 14, StringAlignment.Far);
+                400, barY + 15, 60, 14, StringAlignment.Far);
         }
 
         // 주 버튼 + 검사
@@ -366,7 +366,7 @@ public sealed partial class MainForm {
         // pass chooses the plain dark style, used for Pause and Running. Otherwise, an enabled
         // button gets the red gradient with a shadow. Hover shows only when onAct is true, and a
         // disabled button registers no click.
-        var pr = new RectangleF(40, p17, 300, 64);
+        var pr = new RectangleF(40, buttonY, 300, 64);
         bool hot = Hov("play") & onAct;
         if (!pass && onAct) {
             Gfx.Shadow(g, pr, 3, 6, 20, Color.FromArgb(115, 120, 20, 14));
@@ -384,13 +384,13 @@ public sealed partial class MainForm {
 
         // File check is enabled only when man is loaded and nothing is applying, checking or
         // running.
-        SmallBtn(g, new RectangleF(350, p17, 50, 64), Gfx.Ico.Shield, L.T("검사"), "b_chk",
+        SmallBtn(g, new RectangleF(350, buttonY, 50, 64), Gfx.Ico.Shield, L.T("검사"), "b_chk",
             man != null && !applying && !checking && !GameRunning ? () => _ = CheckAsync(true) : null, L.T("파일 검사"));
-        var gs = new RectangleF(410, p17, 50, 64);
+        var gs = new RectangleF(410, buttonY, 50, 64);
         SmallBtn(g, gs, Gfx.Ico.Gear, L.T("설정"), "b_set", () => GameMenu(gs), L.T("게임 설정"));
 
         var (statusText, statusAlert) = StatusLine(ph);
-        Gfx.Text(g, statusText, GM(12), statusAlert ? Theme.RedTx : Theme.Tx3, 40, p16, 420, 16);
+        Gfx.Text(g, statusText, GM(12), statusAlert ? Theme.RedTx : Theme.Tx3, 40, statusY, 420, 16);
     }
 
     void SmallBtn(Graphics g, RectangleF r, Gfx.Ico ico, string text, string key, Action? click, string? t) {
