@@ -118,7 +118,7 @@ public sealed class Auth
     /// <summary>
     /// Shortcut to the account entry, which gates every bearer-authenticated request.
     /// </summary>
-    private Tok Account_ => toks[TargetAccount];
+    private Tok AccountTok => toks[TargetAccount];
 
     // The refresh token is kept on disk as user-scoped DPAPI ciphertext.
     private string refresh = "";
@@ -241,7 +241,7 @@ public sealed class Auth
         {
             // Re-checked under the gate: a caller that queued behind another
             // refresh must not send the single-use token a second time.
-            if (!force && Account_.V != "" && DateTime.UtcNow < Account_.Exp.AddMinutes(-5)) return Result.Ok;
+            if (!force && AccountTok.V != "" && DateTime.UtcNow < AccountTok.Exp.AddMinutes(-5)) return Result.Ok;
             // Returns without any network call when no refresh token is held.
             if (refresh == "") return Result.Error;
             // Remember follows the file's existence, so a session saved to disk keeps saving each
@@ -330,7 +330,7 @@ public sealed class Auth
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             LastMessage = ex.Message;
-            return isRefresh ? Result.Unreachable : Result.Unreachable;
+            return Result.Unreachable;
         }
         catch (JsonException)
         {
@@ -355,7 +355,7 @@ public sealed class Auth
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/auth/handoff");
             req.Content = JsonContent.Create(new { game = Game });
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Account_.V);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccountTok.V);
             using var res = await http.SendAsync(req, ct);
             if (!res.IsSuccessStatusCode) return null;
             using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(ct));
@@ -378,7 +378,7 @@ public sealed class Auth
     private async Task<bool> AccountReadyAsync(CancellationToken ct)
     {
         // A token within five minutes of expiry counts as stale so it cannot lapse mid-request.
-        if (Account_.V != "" && DateTime.UtcNow < Account_.Exp.AddMinutes(-5)) return true;
+        if (AccountTok.V != "" && DateTime.UtcNow < AccountTok.Exp.AddMinutes(-5)) return true;
         // ResumeAsync takes the refresh gate and rechecks freshness, so concurrent callers that
         // all find the token stale cause at most one refresh.
         return refresh != "" && await ResumeAsync(ct, force: false) == Result.Ok;
@@ -397,7 +397,7 @@ public sealed class Auth
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/auth/me");
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Account_.V);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccountTok.V);
             using var res = await http.SendAsync(req, ct);
             var text = await res.Content.ReadAsStringAsync(ct);
             // Failures carry the server's error through LinkErr, which also fills LastError and
@@ -444,7 +444,7 @@ public sealed class Auth
         {
             using var req = new HttpRequestMessage(m, baseUrl + path);
             req.Content = body;
-            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Account_.V);
+            req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccountTok.V);
             using var res = await http.SendAsync(req, ct);
             if (res.IsSuccessStatusCode) return LinkResult.Ok;
             // LinkErr sets LastError from this response, which the next line relies on.

@@ -14,7 +14,7 @@ internal static class Log
     const long MaxBytes = 4 * 1024 * 1024;
 
     public static readonly string File = System.IO.Path.Combine(Config.InstallDir, "launcher.log");
-    public static readonly string GameDir = System.IO.Path.Combine(Config.InstallDir, "logs");
+    public static readonly string GameLogDir = System.IO.Path.Combine(Config.InstallDir, "logs");
 
     static readonly object gate = new();
     static readonly string[] Secret = ["handoff", "party", "token", "ticket", "secret", "key", "pass", "auth", "sess"];

@@ -198,9 +198,9 @@ public sealed partial class MainForm
             }
             if (party != null) args = $"{args} {party}";
 
-            try { Directory.CreateDirectory(Log.GameDir); }
+            try { Directory.CreateDirectory(Log.GameLogDir); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-            var gameLog = $"--log-file \"{Path.Combine(Log.GameDir, "game.log")}\"";
+            var gameLog = $"--log-file \"{Path.Combine(Log.GameLogDir, "game.log")}\"";
             Log.W($"게임 실행 {path} {gameLog} -- {Log.Redact(args)} --lang {lang}");
             var psi = new ProcessStartInfo(path)
             {

@@ -11,10 +11,10 @@ namespace AlmeRen;
 /// entries are stored; the text shown is produced by the caller's translator.</summary>
 public static class ServerNames
 {
-    private static volatile Dictionary<string, string>? ko;
+    private static volatile Dictionary<string, string>? serverKo;
     private static volatile Dictionary<string, string>? realmKo;
 
-    public static bool Loaded => ko != null && realmKo != null;
+    public static bool Loaded => serverKo != null && realmKo != null;
 
     /// <summary>The non-empty Korean entries out of a names document, keyed by id.</summary>
     public static Dictionary<string, string> Parse(string json)
@@ -38,14 +38,14 @@ public static class ServerNames
     /// <summary>Install the parsed documents.</summary>
     public static void Set(Dictionary<string, string> servers, Dictionary<string, string> realms)
     {
-        ko = servers;
+        serverKo = servers;
         realmKo = realms;
     }
 
     /// <summary>The display name for a server, the Korean name passed through the translator, falling
     /// back to the id when unknown.</summary>
     public static string Label(string id, Func<string, string> tr)
-        => ko != null && ko.TryGetValue(id, out var s) ? tr(s) : id;
+        => serverKo != null && serverKo.TryGetValue(id, out var s) ? tr(s) : id;
 
     /// <summary>
     /// An unknown id is returned untranslated, so tr only ever receives Korean names.

@@ -38,7 +38,7 @@ public sealed class WindowTests : IDisposable
             ((Auth)typeof(MainForm).GetField("auth", BF)!.GetValue(f)!).LogoutAsync().GetAwaiter().GetResult();
             try { (typeof(MainForm).GetField("game", BF)!.GetValue(f) as Process)?.Kill(); } catch (InvalidOperationException) { }
         }
-        foreach (var d in new[] { Game, Log.GameDir }) if (Directory.Exists(d)) Directory.Delete(d, true);
+        foreach (var d in new[] { Game, Log.GameLogDir }) if (Directory.Exists(d)) Directory.Delete(d, true);
         if (userJson != null) File.WriteAllText(UserJson, userJson); else File.Delete(UserJson);
         L.Load("ko", "", "", L.BuildCopy);
     }
@@ -141,7 +141,7 @@ public sealed class WindowTests : IDisposable
         Until(() => Phase == "Play" && Idle && Get("dir") != null && On(() => ((Auth)Get("auth")!).Me) != null);
         Click("play");
         Until(() => LogSince().Contains("감시 열림 ember1") && !On(() => f.Visible));
-        var game = File.ReadAllText(Path.Combine(Log.GameDir, "game.log"));
+        var game = File.ReadAllText(Path.Combine(Log.GameLogDir, "game.log"));
         Assert.Contains("handoff redeem 200 signed in", game);
         Assert.Contains("realm=ember party=- server=- lang=ko", game);
         using (var http = new HttpClient())
