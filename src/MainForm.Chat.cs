@@ -137,7 +137,7 @@ public sealed partial class MainForm : Form
         Add(r, "chat");
         float x = r.X + 20, x2 = r.Right - 20;
 
-        Gfx.Text(g, "Dreadwend · Chat", BL(20), Theme.Bl, x, r.Y + 18, 300, 20);
+        Gfx.Text(g, "Dreadwend · Chat", BL(20), Theme.Bone, x, r.Y + 18, 300, 20);
         Gfx.Text(g, L.T("대화"), GMB(26), Theme.Tx, x, r.Y + 44, 300, 31);
         Gfx.HLine(g, r.X, r.Right, r.Y + 86, Theme.Rule);
         IconBtn(g, new RectangleF(r.Right - 16 - 34, r.Y + 18, 34, 34), Gfx.Ico.Close, "chat_x",

@@ -223,7 +223,7 @@ public sealed partial class MainForm : Form
         const float pad = 20;
         var x0 = R.X + pad; var x1 = R.Right - pad;
 
-        Gfx.Text(g, "Dreadwend · News", BL(20), Theme.Bl, x0, R.Y + 18, 300, 20);
+        Gfx.Text(g, "Dreadwend · News", BL(20), Theme.Bone, x0, R.Y + 18, 300, 20);
         Gfx.Text(g, L.T("소식"), GMB(26), Theme.Tx, x0, R.Y + 44, 300, 31);
         Gfx.HLine(g, R.X, R.Right, R.Y + 86, Theme.Rule);
         Btn(g, R.Right - 16, R.Y + 18, L.T("홈페이지에서 보기"), 30, 12, "n_site", () => Open(api.Page("/news")), true);

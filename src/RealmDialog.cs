@@ -158,7 +158,7 @@ public sealed class RealmDialog : DarkDialog
     /// <summary>
     /// Any status string not listed, including null, falls to the last label.
     /// </summary>
-    static (string 말, Color 색) State(string s) => s switch
+    static (string Text, Color Color) State(string s) => s switch
     {
         "ok" => (L.T("원활"), Theme.Ok),
         "busy" => (L.T("혼잡"), Theme.Busy),
@@ -172,7 +172,7 @@ public sealed class RealmDialog : DarkDialog
     /// </summary>
     static bool Open(string s) => s is "ok" or "busy";
 
-    (string 값, Color 색) PingRange(ServerDir.Realm r)
+    (string Text, Color Color) PingRange(ServerDir.Realm r)
     {
         // The range waits until every server of the realm has an entry, so a partial range is
         // never shown.
@@ -219,16 +219,16 @@ public sealed class RealmDialog : DarkDialog
             Gfx.Text(g, ServerNames.RealmLabel(r.Id, L.T), realmName, Theme.Tx, rc.X + 18, rc.Y + 12, rc.Width - 36, 26);
             if (cur) Gfx.Text(g, L.T("지금 렐름"), hdrF, Theme.RedTx, rc.X + 18, rc.Y + 12, rc.Width - 36, 26, StringAlignment.Far);
 
-            var 서버 = string.Format(L.T("서버 {0}개"), r.Servers.Count);
-            Gfx.Text(g, 서버, metaF, Theme.Tx2, rc.X + 18, rc.Y + 42, rc.Width - 36, 20);
+            var countText = string.Format(L.T("서버 {0}개"), r.Servers.Count);
+            Gfx.Text(g, countText, metaF, Theme.Tx2, rc.X + 18, rc.Y + 42, rc.Width - 36, 20);
             // The ping label and value follow the measured width of the server-count text, each
             // drawn in what is left of the row.
-            float left = rc.X + 18 + Gfx.Width(g, 서버, metaF) + 18;
-            var f핑 = L.T("핑");
-            Gfx.Text(g, f핑, metaF, Theme.Tx2, left, rc.Y + 42, rc.Right - 18 - left, 20);
-            left += Gfx.Width(g, f핑, metaF) + 6;
-            var (핑, 색) = PingRange(r);
-            Gfx.Text(g, 핑, metaF, 색, left, rc.Y + 42, rc.Right - 18 - left, 20);
+            float left = rc.X + 18 + Gfx.Width(g, countText, metaF) + 18;
+            var pingLabel = L.T("핑");
+            Gfx.Text(g, pingLabel, metaF, Theme.Tx2, left, rc.Y + 42, rc.Right - 18 - left, 20);
+            left += Gfx.Width(g, pingLabel, metaF) + 6;
+            var (pingText, pingColor) = PingRange(r);
+            Gfx.Text(g, pingText, metaF, pingColor, left, rc.Y + 42, rc.Right - 18 - left, 20);
         }
 
         // 오른쪽 서버 표
@@ -242,15 +242,15 @@ public sealed class RealmDialog : DarkDialog
             metaF, Theme.Tx2, ix, py, iw, 26, StringAlignment.Far);
 
         py += 40;
-        // Column starts for server, mode, status and load; the ping column runs from f to the
+        // Column starts for server, mode, status and load; the ping column runs from pingX to the
         // right edge.
         float[] x = { ix + 8, ix + 100, ix + 222, ix + 314 };
-        float f = ix + 384, 핑끝 = ix + iw - 8;
+        float pingX = ix + 384, pingEnd = ix + iw - 8;
         Gfx.Text(g, L.T("서버"), hdrF, Theme.Tx3, x[0], py, x[1] - x[0], 18);
         Gfx.Text(g, L.T("종류"), hdrF, Theme.Tx3, x[1], py, x[2] - x[1], 18);
         Gfx.Text(g, L.T("상태"), hdrF, Theme.Tx3, x[2], py, x[3] - x[2], 18);
-        Gfx.Text(g, L.T("붐빔"), hdrF, Theme.Tx3, x[3], py, f - x[3], 18);
-        Gfx.Text(g, L.T("핑"), hdrF, Theme.Tx3, f, py, 핑끝 - f, 18, StringAlignment.Far);
+        Gfx.Text(g, L.T("붐빔"), hdrF, Theme.Tx3, x[3], py, pingX - x[3], 18);
+        Gfx.Text(g, L.T("핑"), hdrF, Theme.Tx3, pingX, py, pingEnd - pingX, 18, StringAlignment.Far);
         py += 26;
         Gfx.HLine(g, ix, ix + iw, py, Theme.Rule);
 
@@ -259,15 +259,15 @@ public sealed class RealmDialog : DarkDialog
             Gfx.Text(g, ServerNames.Label(s.Id, L.T), rowF, Theme.Tx, x[0], py, x[1] - x[0] - 6, RowH);
             Gfx.Text(g, s.Mode == "shc" ? L.T("세미하드코어") : L.T("일반 모드"), rowF, s.Mode == "shc" ? Theme.RedTx : Theme.Tx,
                 x[1], py, x[2] - x[1] - 6, RowH);
-            var (말, 색) = State(s.Status);
-            using (var dot = new SolidBrush(색)) g.FillEllipse(dot, x[2], py + RowH / 2f - 3.5f, 7, 7);
-            Gfx.Text(g, 말, rowF, 색, x[2] + 13, py, x[3] - x[2] - 19, RowH);
+            var (stateText, stateColor) = State(s.Status);
+            using (var dot = new SolidBrush(stateColor)) g.FillEllipse(dot, x[2], py + RowH / 2f - 3.5f, 7, 7);
+            Gfx.Text(g, stateText, rowF, stateColor, x[2] + 13, py, x[3] - x[2] - 19, RowH);
 
             // Servers that are full still get a load bar; other non-open states show a dimmed text
             // instead.
             if (Open(s.Status) || s.Status == "full")
             {
-                var rail = new RectangleF(x[3], py + RowH / 2f - 3, Math.Min(90, f - x[3] - 10), 6);
+                var rail = new RectangleF(x[3], py + RowH / 2f - 3, Math.Min(90, pingX - x[3] - 10), 6);
                 using (var b = new SolidBrush(Color.FromArgb(20, 255, 255, 255))) g.FillRectangle(b, rail);
                 // The rail is min(90, 70-10)=60 px wide, so a load of 75 fills 45 px in Busy; 90
                 // and up turns red.
@@ -275,12 +275,12 @@ public sealed class RealmDialog : DarkDialog
                 using (var b = new SolidBrush(pct >= 90 ? Theme.RedHi : pct >= 70 ? Theme.Busy : Theme.Ok))
                     g.FillRectangle(b, rail.X, rail.Y, rail.Width * pct / 100, rail.Height);
             }
-            else Gfx.Text(g, L.T("없음"), rowF, Theme.Tx3, x[3], py, f - x[3], RowH);
+            else Gfx.Text(g, L.T("없음"), rowF, Theme.Tx3, x[3], py, pingX - x[3], RowH);
 
             // has separates "still measuring" from "measured, no reply".
             bool has = pings.TryGetValue(s.Id, out int? m);
             Gfx.Text(g, !has ? L.T("재는 중") : m is null ? L.T("응답 없음") : $"{m} ms", rowF,
-                has ? PingColor(m) : Theme.Tx3, f - 60, py, 핑끝 - f + 60, RowH, StringAlignment.Far);
+                has ? PingColor(m) : Theme.Tx3, pingX - 60, py, pingEnd - pingX + 60, RowH, StringAlignment.Far);
             py += RowH;
             Gfx.HLine(g, ix, ix + iw, py, Color.FromArgb(13, 255, 255, 255));
         }

@@ -38,7 +38,7 @@ internal static class Theme
     public static readonly Color Gold = H(0xC9A46A);                // identity: frames, lines, rank
     public static readonly Color GoldHi = H(0xE2C48E);              // gold latch and highlight
     // Old bone, not pure white.
-    public static readonly Color Bl = H(0xD9C39A);
+    public static readonly Color Bone = H(0xD9C39A);
     public static readonly Color Red = H(0xB8322A);                 // action: play and +1
     public static readonly Color RedHi = H(0xE0483C);               // red highlight
     public static readonly Color RedDk = H(0x6E1612);               // press and shade
@@ -138,9 +138,9 @@ internal static class Fonts
             // null.
             var fam = pfc.Families[0];
             // A face without a Regular style is requested as Bold, for example a bold-only file.
-            var st2 = fam.IsStyleAvailable(FontStyle.Regular)
+            var style = fam.IsStyleAvailable(FontStyle.Regular)
                 ? FontStyle.Regular : FontStyle.Bold;
-            return (fam, st2);
+            return (fam, style);
         }
         catch (Exception e) when (e is ArgumentException or IOException or ExternalException
             or IndexOutOfRangeException or DllNotFoundException)
