@@ -324,12 +324,12 @@ sealed partial class Guard {
         var f = new Beat();
         // Take's five values fill the counters and bits. Injected input always sets BitInject.
         if (watch is { } w) {
-            var (c, i, j, m, synth) = w.Take();
+            var (c, i, j, m, over) = w.Take();
             f.Clicks = c;
             f.Injected = i;
             f.Jumps = j;
             f.MaxPx = m;
-            if (synth) f.Bits |= BitJump;
+            if (over) f.Bits |= BitJump;
             if (i > 0) f.Bits |= BitInject;
             if (w.Remote) f.Bits |= BitRemote;
         }

@@ -16,7 +16,7 @@ namespace AlmeRen;
 
 /// <summary>
 /// 설치 프로그램.
-/// (1) 스플래시 → (3)폴더 → (5)진행 → (6)완료. (7)실패는 진행 도중에만 온다.
+/// 스플래시 → 폴더 → 진행 → 완료. 실패는 진행 도중에만 온다.
 /// </summary>
 sealed class SetupForm : Form
 {
@@ -120,12 +120,12 @@ sealed class SetupForm : Form
     /// <summary>
     /// With S = 1, a mouse point (100, 50) maps to (100, 50).
     /// </summary>
-    PointF L0(Point p) => new(p.X / S, p.Y / S);   // 마우스를 논리 좌표로
+    PointF Logical(Point p) => new(p.X / S, p.Y / S);   // 마우스를 논리 좌표로
 
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
-        var p = L0(e.Location);
+        var p = Logical(e.Location);
         // With no hit, the default tuple has a null key, which ?? turns into "". The form repaints
         // only when the key actually changes.
         var h = hits.LastOrDefault(h => h.r.Contains(p)).k ?? "";        // 나중에 그린 것이 위
@@ -139,16 +139,16 @@ sealed class SetupForm : Form
     protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);
-        var p = L0(e.Location);
+        var p = Logical(e.Location);
         // Only presses outside every hit rectangle start a window drag, so buttons still receive
         // their click.
         if (e.Button == MouseButtons.Left && !hits.Any(h => h.r.Contains(p)))
-        { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, (nint)0); }
+        { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); }
     }
     protected override void OnMouseClick(MouseEventArgs e)
     {
         base.OnMouseClick(e);
-        var p = L0(e.Location);
+        var p = Logical(e.Location);
         // With no hit, h is the default tuple whose act is null, so the ?. below makes the click
         // do nothing.
         var h = hits.LastOrDefault(h => h.r.Contains(p));
@@ -228,7 +228,7 @@ sealed class SetupForm : Form
         }
     }
 
-    // (1) 스플래시 — 로고가 또렷해지고, 가는 선과 흐르는 띠가 나온다.
+    // 스플래시 — 로고가 또렷해지고, 가는 선과 흐르는 띠가 나온다.
     void DrawSplash(Graphics g)
     {
         // k ramps from 0 to 1. At 300 ms, k = 0.5, so the logo is drawn at half opacity and the
@@ -314,7 +314,7 @@ sealed class SetupForm : Form
         return r;
     }
 
-    // (3)
+    // 폴더
     void DrawFolder(Graphics g)
     {
         Title(g, L.T("설치할 폴더를 고르세요"), L.T("런처를 깐 뒤 게임 파일은 런처가 받습니다."));
@@ -378,7 +378,7 @@ sealed class SetupForm : Form
         Invalidate();
     }
 
-    /// (5) 진행
+    /// 진행
     void DrawWork(Graphics g)
     {
         Title(g, L.T("설치하고 있습니다"), dir);
@@ -387,7 +387,7 @@ sealed class SetupForm : Form
         Border(g, bar, 2, Edge);
         // frac 0.5 gives a 252 px fill. It is drawn 2 px narrower inside the border and skipped at
         // 2 px or less.
-        float fill = (float)(504 * Math.Clamp(frac, 0, 1));
+        float fill = (float)(bar.Width * Math.Clamp(frac, 0, 1));
         if (fill > 2) VGrad(g, new RectangleF(bar.X + 1, bar.Y + 1, fill - 2, 6), 1, RedHi, Theme.Red);
 
         Gfx.Text(g, stepText, F(0, 11.5f), Tx2, 28, 216, 440, 16);
@@ -395,7 +395,7 @@ sealed class SetupForm : Form
         Gfx.Text(g, $"{(int)(frac * 100)}%", F(1, 11.5f), Tx, 472, 216, 60, 16, StringAlignment.Far);
     }
 
-    /// (6)
+    /// 완료
     void DrawDone(Graphics g)
     {
         Title(g, L.T("설치를 마쳤습니다"), L.T("런처를 열면 게임 파일을 받기 시작합니다."));
@@ -406,7 +406,7 @@ sealed class SetupForm : Form
         Red(g, new RectangleF(332, 278, 200, 54), L.T("런처 열기"), "open", Launch);
     }
 
-    /// (7)
+    /// 실패
     void DrawFail(Graphics g)
     {
         // running decides both the title and which single button is offered.
@@ -432,7 +432,7 @@ sealed class SetupForm : Form
 
         // Created on the UI thread, so reports from the worker are posted back there, and frac and
         // stepText change only on the UI thread.
-        var last = new Progress<(double, string)>(x => { frac = x.Item1; stepText = x.Item2; Invalidate(); });
+        var progress = new Progress<(double, string)>(x => { frac = x.Item1; stepText = x.Item2; Invalidate(); });
         try
         {
             // The worker reads this local copy, not the field.
@@ -442,8 +442,8 @@ sealed class SetupForm : Form
             {
                 // The cast is needed because Progress exposes Report only through the interface.
                 // Force-closing runs on the same worker, before the install.
-                if (force) { ((IProgress<(double, string)>)last).Report((0.02, L.T("켜져 있는 런처와 게임을 종료하고 있습니다."))); Setup.ForceClose(target); }
-                return Setup.Install(target, last);
+                if (force) { ((IProgress<(double, string)>)progress).Report((0.02, L.T("켜져 있는 런처와 게임을 종료하고 있습니다."))); Setup.ForceClose(target); }
+                return Setup.Install(target, progress);
             });
             // Launch later runs this returned path.
             installed = exe;
