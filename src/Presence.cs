@@ -25,7 +25,7 @@ public sealed class Presence
     /// held is the mode the server last accepted and want is the mode Tick last chose; both start
     /// at 1, so nothing is sent until the player goes idle.
     /// </summary>
-    int held = 1, want = 1;
+    int held = SProto.SocialMode.Shown, want = SProto.SocialMode.Shown;
     DateTime wantAt = DateTime.MinValue;
     DateTime retryAt = DateTime.MinValue;
     bool busy;
@@ -38,7 +38,7 @@ public sealed class Presence
     public Presence(SocialNet net)
     {
         this.net = net;
-        net.Opened += () => { lock (lk) held = 1; };  // 붙을 때마다 알린 모드는 기본값으로 되돌린다
+        net.Opened += () => { lock (lk) held = SProto.SocialMode.Shown; };  // 붙을 때마다 알린 모드는 기본값으로 되돌린다
     }
 
     /// <summary>UI 쪽에서 주기적으로 부른다. 바라는 모드가 알린 것과 다르면 보낸다.
@@ -46,12 +46,12 @@ public sealed class Presence
     public void Tick(TimeSpan idle)
     {
         var now = net.UtcNow();
-        int d = idle >= IdleAfter ? 2 : 1;
+        int d = idle >= IdleAfter ? SProto.SocialMode.Away : SProto.SocialMode.Shown;
         lock (lk)
         {
             if (d != want) { want = d; wantAt = now; }  // 바뀐 때를 적는다
             if (busy || want == held || now < retryAt || net.Now != SocialNet.State.Ready) return;
-            if (want != 1 && now - wantAt < Gather) return;  // idle은 Gather만큼 이어져야 보낸다
+            if (want != SProto.SocialMode.Shown && now - wantAt < Gather) return;  // idle은 Gather만큼 이어져야 보낸다
             busy = true; d = want;
         }
         // Sent with the mode copied under the lock, because want may change before the request is
@@ -74,7 +74,7 @@ public sealed class Presence
             if (r.Res.Rsn is SocialNet.NotConnected or SocialNet.LostCode) return;  // 끊김 — 다시 붙으면 Tick이 다시 보낸다
             // Reason 3 waits Arg milliseconds clamped to 100–5000 (Arg 20 gives 100 ms, Arg 8000
             // gives 5 s); any other refusal waits 30 s.
-            retryAt = net.UtcNow() + (r.Res.Rsn == 3 ? TimeSpan.FromMilliseconds(Math.Clamp(r.Res.Arg, 100, 5000)) : FailWait);
+            retryAt = net.UtcNow() + (r.Res.Rsn == SProto.Reason.BUSY ? TimeSpan.FromMilliseconds(Math.Clamp(r.Res.Arg, 100, 5000)) : FailWait);
         }
         Log?.Invoke($"social sess.mode {m} 거절 {r.Res.Rsn}");
     }

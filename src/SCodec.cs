@@ -27,7 +27,7 @@ public static class SCodec {
     /// its body fields.
     /// </summary>
     public sealed record Res(int Rsn, long Arg, string Name) {
-        public bool Ok => Rsn == 0;
+        public bool Ok => Rsn == SProto.Reason.OK;
         public static readonly Res OK = new(0, 0, "");
         /// <summary>
         /// Expects rsn and arg boxed as long and name as a string, the shapes Rd returns for
@@ -71,7 +71,7 @@ public static class SCodec {
     /// give true.
     /// </summary>
     public static bool Counted(int op) =>
-        (op & 0x8000) != 0 || op >> 8 is not (0x01 or 0x60);
+        (op & SProto.ReplyBit) != 0 || op >> 8 is not (0x01 or 0x60);
 
     // ── 형 정보 ─────────────────────────────────────────────────────
     private enum K { U8, U16, U32, U64, Bool, Str, Asc, Raw, Arr, Struct, Rec }
@@ -226,7 +226,7 @@ public static class SCodec {
             case K.Arr: {
                 var xs = v switch {
                     System.Collections.IList x => x,
-                    null => (System.Collections.IList)Array.Empty<object?>(),
+                    null => Array.Empty<object?>(),
                     _ => throw new ArgumentException("배열이 아님") };
                 // The count is written as a U16 before the elements. A null value writes an empty
                 // array.
@@ -297,10 +297,10 @@ public static class SCodec {
     public static byte[] Encode(SProto.Line l, uint seq, Dictionary<string, object?> args) {
         if (!c2sName.ContainsKey(l.Name)) throw new ArgumentException("C2S 표에 없는 줄 " + l.Name);
         var w = new W(); w.U16(l.Op);
-        if (l.Kind == 0) w.U32(seq);                // 질문만 푯말 4B
+        if (l.Kind == SProto.LineKind.Req) w.U32(seq);                // 질문만 푯말 4B
         var msg = Fields(w, Lay(l), args, l.Name);
         // This is the same 4096-byte limit that DecodeC2S enforces.
-        if (msg.Length > 4096) throw new ArgumentException($"{l.Name}: 프레임 {msg.Length}B > 4096B");
+        if (msg.Length > SProto.FrameMaxC2S) throw new ArgumentException($"{l.Name}: 프레임 {msg.Length}B > 4096B");
         return msg;
     }
     /// <summary>
@@ -309,10 +309,10 @@ public static class SCodec {
     public static byte[] Notify(string name, Dictionary<string, object?> args) => Encode(C2S(name), 0, args);
 
     public static byte[] EncodeReply(SProto.Line l, uint seq, Res res, Dictionary<string, object?> body) {
-        if (l.Kind != 0) throw new ArgumentException(l.Name + " 은 요청 줄이 아님");
+        if (l.Kind != SProto.LineKind.Req) throw new ArgumentException(l.Name + " 은 요청 줄이 아님");
         // A reply reuses the request opcode with bit 15 set, then echoes the request's sequence
         // and writes the result block.
-        var w = new W(); w.U16(l.Op | 0x8000); w.U32(seq); Wr(w, Type("RES"), res);
+        var w = new W(); w.U16(l.Op | SProto.ReplyBit); w.U32(seq); Wr(w, Type("RES"), res);
         // An error reply ends after the result block, and body is neither checked nor written.
         // This matches DecodeS2C, which reads no body when Rsn is nonzero.
         return res.Ok ? Fields(w, Lay(l, body: true), body, l.Name) : w.B.ToArray();
@@ -327,7 +327,7 @@ public static class SCodec {
     public static List<byte[]> Split(byte[] msg) {
         if (msg.Length < 2) throw new FormatError("모자란 바이트");
         // With a nonzero opcode, the message is a single frame and is returned unchanged.
-        if (BinaryPrimitives.ReadUInt16LittleEndian(msg) != 0) return new() { msg };      // 옵코드 0x0000 = 묶음 표시
+        if (BinaryPrimitives.ReadUInt16LittleEndian(msg) != SProto.BundleOp) return new() { msg };      // 옵코드 0x0000 = 묶음 표시
         // After the zero marker, a bundle is a repeated [U16 length][frame]. For example, 00 00 03
         // 00 05 01 07 gives one 3-byte frame 05 01 07, and a bare 00 00 gives an empty list.
         var frames = new List<byte[]>(); int i = 2;
@@ -338,7 +338,7 @@ public static class SCodec {
             if (n < 2 || i + n > msg.Length) throw new FormatError("묶음 프레임 길이");
             var f = msg.AsSpan(i, n).ToArray();
             // Nested bundles are rejected, so one split always yields plain frames.
-            if (BinaryPrimitives.ReadUInt16LittleEndian(f) == 0) throw new FormatError("묶음 안의 묶음");
+            if (BinaryPrimitives.ReadUInt16LittleEndian(f) == SProto.BundleOp) throw new FormatError("묶음 안의 묶음");
             frames.Add(f); i += n;
         }
         return frames;
@@ -429,15 +429,15 @@ public static class SCodec {
     // 받는 쪽 파서. 꼬리 바이트가 남으면 FormatError.
     public sealed record Frame(SProto.Line Line, bool Reply, uint Seq, Res? Res, Dictionary<string, object?> Args);
     public static Frame DecodeS2C(byte[] f) {
-        if (f.Length > 0x10000) throw new FormatError("프레임 상한(S2C)을 넘음"); // 글자수가 아니라 바이트
+        if (f.Length > SProto.FrameMaxS2C) throw new FormatError("프레임 상한(S2C)을 넘음"); // 글자수가 아니라 바이트
         var r = new R(f); int op = r.U16();
         Frame fr;
         // Bit 15 separates replies, which are looked up in the request table, from pushes, which
         // are looked up in the S2C table.
-        if ((op & 0x8000) != 0) {                   // 응답 틀
+        if ((op & SProto.ReplyBit) != 0) {                   // 응답 틀
             // The opcode with bit 15 cleared must name a request line (Kind 0), so replies to any
             // other kind of line are rejected.
-            if (!c2sOp.TryGetValue(op & ~0x8000, out var l) || l.Kind != 0)
+            if (!c2sOp.TryGetValue(op & ~SProto.ReplyBit, out var l) || l.Kind != SProto.LineKind.Req)
                 throw new FormatError($"표에 없는 응답 옵코드 0x{op:X4}");
             uint seq = r.U32(); var res = Res.Of((Dictionary<string, object?>)Rd(ref r, Type("RES"))!);
             // Failed results carry no body, so Args is the shared empty NoArgs.
@@ -452,13 +452,13 @@ public static class SCodec {
         return fr;
     }
     public static Frame DecodeC2S(byte[] f) {
-        if (f.Length > 4096) throw new FormatError("프레임 상한(C2S)을 넘음");
+        if (f.Length > SProto.FrameMaxC2S) throw new FormatError("프레임 상한(C2S)을 넘음");
         var r = new R(f); int op = r.U16();
         // Client frames never have the reply bit set.
-        if ((op & 0x8000) != 0) throw new FormatError("응답 비트가 켜진 C2S");
+        if ((op & SProto.ReplyBit) != 0) throw new FormatError("응답 비트가 켜진 C2S");
         if (!c2sOp.TryGetValue(op, out var l)) throw new FormatError($"표에 없는 옵코드(C2S) 0x{op:X4}");
         // Mirrors Encode: only requests carry the 4-byte sequence, and other kinds report 0.
-        uint seq = l.Kind == 0 ? r.U32() : 0;
+        uint seq = l.Kind == SProto.LineKind.Req ? r.U32() : 0;
         var args = RdFields(ref r, Lay(l));
         if (!r.End) throw new FormatError("꼬리 바이트");
         return new(l, false, seq, null, args);
@@ -476,7 +476,7 @@ public static class SCodec {
         using (doc) {
             var root = doc.RootElement;
             // Without a social section there is nothing to check, so this is reported alone.
-            if (!root.TryGetProperty("social", out var s)) { fails.Add("벡터에 social 칸이 없음(REVIEW_TODO S332 전의 벡터)"); return fails; }
+            if (!root.TryGetProperty("social", out var s)) { fails.Add("벡터에 social 칸이 없음"); return fails; }
             // Version 3 and the magic must match. A mismatch is only recorded, and checking
             // continues.
             if (s.GetProperty("version").GetInt32() != SProto.Version || s.GetProperty("magic").GetInt32() != SProto.Magic)
@@ -585,7 +585,7 @@ public static class SCodec {
         K.U64 => e.GetUInt64(),
         K.Bool => e.GetBoolean(),
         K.Str or K.Asc => e.GetString(),
-        K.Raw => t.Max == 16 ? (object?)e.GetString() : (object?)Convert.FromHexString(e.GetString()!),
+        K.Raw => t.Max == 16 ? (object?)e.GetString() : Convert.FromHexString(e.GetString()!),
         K.Arr => e.EnumerateArray().Select(x => JTy(x, t.Sub![0], "")).ToArray(),
         K.Struct => e.EnumerateArray().Select((x, i) => (t.Names![i], JTy(x, t.Sub![i], ""))).ToDictionary(p => p.Item1, p => p.Item2),
         _ => t.Names!.Select((nm, i) => (nm, JTy(e.GetProperty(nm), t.Sub![i], ""))).ToDictionary(p => p.Item1, p => p.Item2),

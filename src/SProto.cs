@@ -24,7 +24,7 @@ public static class SProto
     public const int FrameMaxC2S = 4096;
     /// S→C 틀 본체 상한(64KB).
     public const int FrameMaxS2C = 65536;
-    /// 한 번에 묶어 보내는 묶음의 약속(§11.6).
+    /// 한 번에 묶어 보내는 묶음의 약속.
     public const int BundleOp = 0;
     /// 한 묶음 안의 요청 건수 한계.
     public const int BundleMaxC2S = 16;

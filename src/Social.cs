@@ -172,7 +172,7 @@ public sealed class Social
         bool ok = true;
         // The rows go into a local map first, so a failed read leaves the held lists as they were;
         // a uid seen under two standings keeps the later one.
-        for (int rel = 0; rel <= 3; ++rel)
+        for (int rel = SocialRel.Friend; rel <= SocialRel.Blocked; ++rel)
         {
             var rr = await ReadAsync("friend.list", new() { ["rel"] = rel });
             if (!rr.Res.Ok) { ok = false; break; }
@@ -195,8 +195,8 @@ public sealed class Social
         Changed?.Invoke();
         if (!ok) return;
 
-        var ws = await ReadAsync("chat.whispers", new());
-        if (!ws.Res.Ok) return;
+        var whispers = await ReadAsync("chat.whispers", new());
+        if (!whispers.Res.Ok) return;
 
         // asking every conversation again would fetch things already held;
         // only the ones moved on, and the ones the server no longer lists
@@ -205,7 +205,7 @@ public sealed class Social
         {
             if (my != gen) return;
             var said = new HashSet<ulong>();
-            foreach (Dictionary<string, object?> h in (object?[])ws.Body["convs"]!)
+            foreach (Dictionary<string, object?> h in (object?[])whispers.Body["convs"]!)
             {
                 ulong who = (ulong)h["uid"]!, last = (ulong)h["last_msg"]!;
                 said.Add(who);
@@ -285,9 +285,9 @@ public sealed class Social
                 {
                     // A player not held yet reports his old standing as 255, the same value a
                     // removal sends.
-                    was = people.TryGetValue(c.Uid, out Person? old) ? old.Rel : 255;
+                    was = people.TryGetValue(c.Uid, out Person? old) ? old.Rel : SocialRel.None;
                     // 255 is not a standing: out of the lists, gone
-                    if (rel == 255) people.Remove(c.Uid);
+                    if (rel == SocialRel.None) people.Remove(c.Uid);
                     else people[c.Uid] = new(rel, c, old?.Rel == rel ? old.Since : System.DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 }
                 // Raised outside the lock, old standing first: 255 to 0 for someone new, 2 to 255
@@ -305,8 +305,8 @@ public sealed class Social
                 lock (lk)
                 {
                     // A second invitation from the same player replaces the first and its key.
-                    if (kind == 1) invites[c.Uid] = i = new(c, (string)f.Args["key"]!, (long)f.Args["until"]!);
-                    else if (kind == 2) invites.Remove(c.Uid);
+                    if (kind == SocialInvite.Got) invites[c.Uid] = i = new(c, (string)f.Args["key"]!, (long)f.Args["until"]!);
+                    else if (kind == SocialInvite.Gone) invites.Remove(c.Uid);
                     else return;
                 }
                 if (i != null) Invited?.Invoke(i);
@@ -408,7 +408,7 @@ public sealed class Social
         /// <summary>
         /// Any nonzero St counts as online, whatever Away says.
         /// </summary>
-        public bool Online => St != 0;
+        public bool Online => St != CardSt.Offline;
         /// <summary>
         /// A class number outside 1 to 7 leaves Cls empty.
         /// </summary>

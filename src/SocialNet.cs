@@ -104,7 +104,7 @@ public sealed partial class SocialNet : IDisposable
     public bool Configured => url() != "";
     public uint Received { get { lock (lk) return received; } }
 
-    #region 1 ▸ 켜고 끄기
+    #region 켜고 끄기
 
     /// <summary>앱이 돌 때 한 번. 대상 없으면 올리지 않는다</summary>
     public void Start()
@@ -141,7 +141,7 @@ public sealed partial class SocialNet : IDisposable
     public void Dispose() => Stop();
 
     #endregion
-    #region 2 ▸ 보내고 기다리기
+    #region 보내고 기다리기
 
     /// <summary>요청 줄 한 번 보내고 답을 기다린다.
     ///   붙어 있지 않으면 NotSent.</summary>
@@ -165,7 +165,7 @@ public sealed partial class SocialNet : IDisposable
                 // Encoding with lastSeq + 1 before incrementing means a rejected argument set uses
                 // no sequence number.
                 try { f = SCodec.Encode(ln, lastSeq + 1, args); }
-                catch (ArgumentException) { return new(new(1, 0, ""), SCodec.NoArgs); }  // 잘못된 인자 — 보내지 않음
+                catch (ArgumentException) { return new(new(Reason.BAD, 0, ""), SCodec.NoArgs); }  // 잘못된 인자 — 보내지 않음
                 pending[++lastSeq] = (f, done);
                 s = ws;   // 보내기는 lock 밖에서 한다
             }
@@ -184,7 +184,7 @@ public sealed partial class SocialNet : IDisposable
     }
 
     #endregion
-    #region 3 ▸ 붙기 주인
+    #region 붙기 주인
 
     async Task RunAsync(CancellationToken ct)
     {
@@ -208,7 +208,7 @@ public sealed partial class SocialNet : IDisposable
             // tokenRetried is cleared only when a ready round ended for a reason other than token
             // refusal, so two token refusals in a row stop the run even with a Ready in between.
             if (r.wasReady) { backoff = 1; quickHello = false; if (r.next != Next.FreshHello) tokenRetried = false; }
-            if (r.next == Next.FreshHello && tokenRetried) { Stopped(2, ""); return; }  // 새 토큰으로도 거절 — 재시도 않음
+            if (r.next == Next.FreshHello && tokenRetried) { Stopped(Deny.TOKEN, ""); return; }  // 새 토큰으로도 거절 — 재시도 않음
             if (r.next == Next.FreshHello) tokenRetried = true;
             if (r.next == Next.Stop) return;
             next = r.next;
@@ -232,20 +232,20 @@ public sealed partial class SocialNet : IDisposable
     enum Next { Resume, Hello, FreshHello, Stop }
 
     #endregion
-    #region 4 ▸ 거절받음
+    #region 거절받음
     (Next next, int wait, bool wasReady) DenyNext(int code, int wait, string text, bool wasReady)
     {
         // Every branch clears sid, so no denial is followed by a resume; codes 8 and 9 without a
         // positive wait fall to the default and stop the run.
         switch (code)
         {
-            case 2:   // 토큰 거절 — 새 토큰으로 다시
+            case Deny.TOKEN:   // 토큰 거절 — 새 토큰으로 다시
                 lock (lk) sid = "";
                 return (Next.FreshHello, 0, wasReady);
-            case 12:
+            case Deny.NOSESSION:
                 lock (lk) sid = "";
                 return (Next.Hello, 0, wasReady);
-            case 8 or 9 when wait > 0:  // wait를 싣고 오면 기다렸다 새로 붙기
+            case Deny.MAINT or Deny.ADMIN when wait > 0:  // wait를 싣고 오면 기다렸다 새로 붙기
                 lock (lk) sid = "";
                 return (Next.Hello, wait, wasReady);
             default:
@@ -256,7 +256,7 @@ public sealed partial class SocialNet : IDisposable
     }
 
     #endregion
-    #region 5 ▸ ping·재서명 — ready 후 판 하나. 닫히면 같이 멎는다
+    #region ping·재서명 — ready 후 판 하나. 닫히면 같이 멎는다
     /// <summary>
     /// Both loops run unobserved and end through ct; ReauthLoop can also end by itself.
     /// </summary>
@@ -313,11 +313,11 @@ public sealed partial class SocialNet : IDisposable
                     if (tok == null) return;   // 토큰을 못 받으면 그만둔다 — 끊지는 않는다
                     var replyAuth = await RequestAsync("sess.reauth", new() { ["token"] = tok.Value });
                     if (replyAuth.Res.Ok) { lock (lk) tokenExp = tok.ExpUtc; done = true; }
-                    else if (replyAuth.Res.Rsn != 4007) return;  // 4007이면 한 번 더
+                    else if (replyAuth.Res.Rsn != Reason.SOCIAL_TOKEN) return;  // 4007이면 한 번 더
                 }
                 // After two failed attempts the run is stopped and the socket aborted; cts is not
                 // cleared, so Start does nothing until Stop is called.
-                if (!done) { Stopped(2, ""); cts?.Cancel(); try { ws?.Abort(); } catch (ObjectDisposedException) { } return; }
+                if (!done) { Stopped(Deny.TOKEN, ""); cts?.Cancel(); try { ws?.Abort(); } catch (ObjectDisposedException) { } return; }
             }
         }
         catch (OperationCanceledException) { }
