@@ -35,7 +35,7 @@ public sealed partial class MainForm
         Gfx.Plate(g, pnl);
         Add(pnl, "social", null);
         Gfx.Text(g, L.T("친구"), GMB(14), Theme.Tx, pnl.X + 16, pnl.Y + 16, 150, 17, StringAlignment.Near);
-        if (fstate == FState.Ok && roster is not null)
+        if (FriendsState == FState.Ok && roster is not null)
         {
             // The header count only appears once the roster is loaded; it shows the total number
             // of friends and how many of them have Online set.
@@ -47,17 +47,17 @@ public sealed partial class MainForm
         Gfx.HLine(g, pnl.X, pnl.Right, pnl.Y + 45, Theme.Rule);
         // The search box is visible only in the Ok state, so a query typed earlier cannot filter
         // anything while the list is hidden.
-        search.Visible = fstate == FState.Ok;
+        search.Visible = FriendsState == FState.Ok;
         // The list viewport always ends at 756, the top of the chat bar. With pnl.Y = 136 it
         // starts at 231 and is 525 tall in the Ok state. The other states start 40 higher, at 191,
         // and are 565 tall.
         friendR = new RectangleF(pnl.X + 14, pnl.Y + 95, 302, 756 - (pnl.Y + 95));
-        if (fstate != FState.Ok)
+        if (FriendsState != FState.Ok)
         {
             friendR = new RectangleF(pnl.X + 14, pnl.Y + 55, 302, 756 - (pnl.Y + 55));
             // Loading and any state other than Out fall through to the generic failure text. Only
             // Out and Error get a button below; Loading shows the message alone.
-            string msg = fstate switch
+            string msg = FriendsState switch
             {
                 FState.Out => L.T("로그인하면 친구 목록이 보입니다."),
                 FState.Loading => L.T("친구 목록을 불러오고 있습니다."),
@@ -71,9 +71,9 @@ public sealed partial class MainForm
             for (int n = 0; n < msgLines.Count; n++)
                 Gfx.Text(g, msgLines[n], GM(12.5f), Theme.Tx2, friendR.X, top + n * stepY, friendR.Width, 20, StringAlignment.Center);
             float btnY = top + msgLines.Count * stepY + 14;
-            if (fstate == FState.Out)
+            if (FriendsState == FState.Out)
                 BtnCenter(g, friendR.X + friendR.Width / 2, btnY, L.T("로그인"), "f_login", () => ShowLogin(null, ""));
-            else if (fstate == FState.Error)
+            else if (FriendsState == FState.Error)
                 BtnCenter(g, friendR.X + friendR.Width / 2, btnY, L.T("다시 불러오기"), "f_retry", () => _ = RefreshFriendsAsync());
         }
         else
@@ -127,7 +127,7 @@ public sealed partial class MainForm
 
         var reqs = r.Incoming.Where(match).ToList();
         // by status, then alphabetical
-        var online = r.Friends.Where(match).OrderByDescending(f => f.St).ThenBy(FName, StringComparer.OrdinalIgnoreCase).ToList();
+        var friends = r.Friends.Where(match).OrderByDescending(f => f.St).ThenBy(FName, StringComparer.OrdinalIgnoreCase).ToList();
         var sent = r.Outgoing.Where(match).ToList();
 
         // Everything below scrolls within the clipped viewport.
@@ -164,15 +164,15 @@ public sealed partial class MainForm
                     () => _ = RemoveConfirmAsync(L.T("{0} 님의 친구 요청을 거절할까요?"), f));
         }
 
-        Section(g, ref y, ref idx, L.T("친구"), online.Count);
+        Section(g, ref y, ref idx, L.T("친구"), friends.Count);
         // The Friends section is always drawn, even when empty. The placeholder text tells "no
         // friends yet" (empty query) apart from "no match for the search", and takes 28 units.
-        if (online.Count == 0)
+        if (friends.Count == 0)
         {
             Gfx.Text(g, q == "" ? L.T("아직 친구가 없습니다.") : L.T("찾는 친구가 없습니다."), GM(12), Theme.Tx3, friendR.X + 2, y, 280, 20, StringAlignment.Near);
             y += 28;
         }
-        foreach (var f in online)
+        foreach (var f in friends)
         {
             // "141레벨 사제": level and class in one run.
             string info = f.Lvl > 0 ? string.Format(L.T("{0}레벨 {1}"), f.Lvl, ClsKo(f.Cls)).Trim() : ClsKo(f.Cls);
@@ -180,14 +180,14 @@ public sealed partial class MainForm
             // St 2, 1 and 3 each get their own status line and accent colour and pass f.Away. Any
             // other St is drawn as an offline row using the level/class text, or the "not
             // connected" text when that is empty.
-            if (f.St == 2)
+            if (f.St == SProto.CardSt.Game)
                 Row(g, ref y, f, (f.Server != "" ? string.Format(L.T("{0} 서버에서 게임 중"), ServerNames.Label(f.Server, L.T)) : L.T("게임 접속 중"))
                     + (area != "" ? ", " + area : ""),
                     Theme.Tx3, Theme.Ok, false, () => _ = Whisper(f), () => FriendMenu(f), f.Away);
-            else if (f.St == 1)
+            else if (f.St == SProto.CardSt.Launcher)
                 Row(g, ref y, f, L.T("런처 접속 중"), Theme.Tx3, Theme.Gold, false,
                     () => _ = Whisper(f), () => FriendMenu(f), f.Away);
-            else if (f.St == 3)
+            else if (f.St == SProto.CardSt.Web)
                 Row(g, ref y, f, L.T("웹 접속 중"), Theme.Tx3, Theme.Gold, false,
                     () => _ = Whisper(f), () => FriendMenu(f), f.Away);
             else
@@ -243,14 +243,13 @@ public sealed partial class MainForm
     ContextMenuStrip Menu()
     {
         // A new strip is created on every call, so items from earlier menus never carry over.
-        var m = new ContextMenuStrip
+        return new ContextMenuStrip
         {
             ShowImageMargin = false,
             // ToolStrip sizes itself from its font without DPI scaling, so the
             // app font is scaled here.
             Font = Fonts.Medium(13 * Math.Max(1, S))
         };
-        return m;
     }
 
     void ShowMenu(ContextMenuStrip m, RectangleF at) =>

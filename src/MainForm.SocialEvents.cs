@@ -87,7 +87,7 @@ public sealed partial class MainForm
         menu.Show(Cursor.Position);
     }
 
-    private FState fstate
+    private FState FriendsState
     {
         get
         {

@@ -417,13 +417,13 @@ public sealed partial class MainForm : Form
     {
         patchR = new RectangleF(x0, y, x1 - x0, bottom - y);
         // Only items of kind "update" appear here.
-        var kinds = news.Where(n => n.Kind == "update").ToList();
+        var patches = news.Where(n => n.Kind == "update").ToList();
         var s = g.Save(); g.SetClip(patchR, CombineMode.Intersect);
         float yy = patchR.Y - patchScroll;
-        if (kinds.Count == 0)
+        if (patches.Count == 0)
             Gfx.Text(g, L.T("아직 올라온 패치 내용이 없습니다."), GM(13), Theme.Tx3, x0, yy + 12, 400, 18);
         int i = 0;
-        foreach (var n in kinds)
+        foreach (var n in patches)
         {
             var r = new RectangleF(x0, yy, x1 - x0, 38);
             var key = "patch" + i++;
