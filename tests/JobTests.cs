@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 namespace AlmeRen.Tests;
 
-/// The jobs of JOBS.md that no other file covers, run as the program runs them: in-process through the classes
+/// The launcher's jobs that no other test file covers, run as the program runs them: in-process through the classes
 /// Program and MainForm join, or as `mono VALVINIX.exe …` in a temp install folder against the stand-ins.
 /// Writes InstallDir/launcher.json (stand-in addresses), switches L and holds the launcher's mutex: runs alone.
 [Collection("InstallDir")]
