@@ -13,13 +13,13 @@ public sealed partial class MainForm
 {
     private void InitSocial()
     {
-        net = new SocialNet(() => dir?.Social ?? "", auth.SocialTokenAsync) { Log = SocialLog };
+        net = new SocialNet(() => dir?.Social ?? "", auth.SocialTokenAsync) { Log = LogLine };
         social = new Social(net);
         social.Changed += () => { roster = MakeRoster(); UpdateChatInput(); Invalidate(); };
         social.Whisper += OnWhisper;
         social.Invited += OnInvited;
 
-        presence = new Presence(net) { Log = SocialLog };
+        presence = new Presence(net) { Log = LogLine };
         presenceTick.Tick += (_, _) => presence.Tick(IdleTime());
         presenceTick.Start();
 
@@ -47,7 +47,7 @@ public sealed partial class MainForm
         return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - li.Time));
     }
 
-    private static void SocialLog(string line) => Log.W(line);
+    private static void LogLine(string line) => Log.W(line);
 
     private Roster MakeRoster() =>
         social.Loaded ? new Roster(FriendsOf(SProto.SocialRel.Friend), FriendsOf(SProto.SocialRel.Recv), FriendsOf(SProto.SocialRel.Sent),
