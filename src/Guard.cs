@@ -207,13 +207,14 @@ sealed partial class Guard {
         var val = targets();
         if (val is null) return;
         var want = val.Where(x => x.Id != "" && x.Meta != "")
-            .GroupBy(x => x.Id).Select(g => g.First()).Take(MaxServers).ToList();
+            .GroupBy(x => x.Id).Select(g => g.First()).Take(MaxServers)
+            .Select(x => x with { Meta = x.Meta.TrimEnd('/') }).ToList();
         // A session is dropped when its Id and Meta pair is no longer wanted. A fresh session for
         // the same Id can be added in the same pass.
-        var gone = sessions.Where(s => !want.Any(w => w.Id == s.Id && w.Meta.TrimEnd('/') == s.Meta)).ToList();
+        var gone = sessions.Where(s => !want.Any(w => w.Id == s.Id && w.Meta == s.Meta)).ToList();
         foreach (var s in gone) sessions.Remove(s);
         foreach (var w in want.Where(w => !sessions.Any(s => s.Id == w.Id))) {
-            sessions.Add(new Session { Id = w.Id, Meta = w.Meta.TrimEnd('/'), Due = DateTime.MinValue });
+            sessions.Add(new Session { Id = w.Id, Meta = w.Meta, Due = DateTime.MinValue });
             log("감시 대상 " + w.Id + " 듦");
         }
         // Updated before the closes below, so their token requests already carry the new Id set.
