@@ -231,7 +231,7 @@ public sealed partial class MainForm
     /// <summary>지금 런처로는 못 받는다는 걸 드러낸다 — 조용히 다운로드만 재시도하지 않는다.</summary>
     private void NeedReinstall(string why)
     {
-        if (!reinstall) LogLine("런처 다시 받기 필요 사유=" + why);
+        if (!reinstall) Log.W("런처 다시 받기 필요 사유=" + why);
         reinstall = true;
         SetNote(L.T("이 런처로는 업데이트할 수 없습니다. 홈페이지에서 런처를 새로 받아 주세요."), true);
     }
@@ -276,7 +276,7 @@ public sealed partial class MainForm
             {
                 // 서버에는 닿았지만 목록을 확인하지 못했다. 이때는 서버가 아니라 자료가 문제다.
                 reached = true;
-                LogLine("업데이트 목록 확인 실패 " + e.Message);
+                Log.W("업데이트 목록 확인 실패 " + e.Message);
                 SetNote(L.T("업데이트 정보를 확인하지 못했습니다. 다음 확인 때 다시 봅니다."), true);
                 return;
             }
@@ -328,7 +328,7 @@ public sealed partial class MainForm
                 if (selfFail != null)
                 {
                     if (belowMin) { NeedReinstall(selfFail + " · 최소 판 " + m.MinLauncher); return; }
-                    LogLine($"새 런처 {m.LauncherVersion} 교체 실패 사유={selfFail} — 지금 런처로 계속");
+                    Log.W($"새 런처 {m.LauncherVersion} 교체 실패 사유={selfFail} — 지금 런처로 계속");
                 }
             }
             if (belowMin) { NeedReinstall("최소 판 " + m.MinLauncher); return; }
@@ -476,7 +476,7 @@ public sealed partial class MainForm
 
         watch = new InputWatch(game.Id);
         guard = new Guard(auth, () => GuardTargets(realm, devMeta), Path.Combine(Config.InstallDir, "game"),
-            game.Id, watch, OnGuardAct, LogLine);
+            game.Id, watch, OnGuardAct, Log.W);
         guard.Start();
     }
 
@@ -504,8 +504,8 @@ public sealed partial class MainForm
             if (wait) task.Wait(3000);              // 닫을 때는 잠시 기다린다
         }
         if (watch == null) return;
-        watch.Drain(LogLine);
-        LogLine(watch.Summary());
+        watch.Drain(Log.W);
+        Log.W(watch.Summary());
         watch.Dispose();
         watch = null;
     }
@@ -541,13 +541,13 @@ public sealed partial class MainForm
     {
         if (watch == null) return;
         if (game == null || game.HasExited) return;
-        watch.Drain(LogLine);
+        watch.Drain(Log.W);
     }
 
     private void StopGame(string note, string why)
     {
         blockNote = note;       // 게임이 끝난 뒤 보일 글
-        LogLine("게임 강제 종료 사유=" + why);
+        Log.W("게임 강제 종료 사유=" + why);
         try { game?.Kill(true); }
         catch (Exception e) when (e is InvalidOperationException or Win32Exception) { }
     }

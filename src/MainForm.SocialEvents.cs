@@ -13,13 +13,13 @@ public sealed partial class MainForm
 {
     private void InitSocial()
     {
-        net = new SocialNet(() => dir?.Social ?? "", auth.SocialTokenAsync) { Log = LogLine };
+        net = new SocialNet(() => dir?.Social ?? "", auth.SocialTokenAsync) { Log = Log.W };
         social = new Social(net);
         social.Changed += () => { roster = MakeRoster(); UpdateChatInput(); Invalidate(); };
         social.Whisper += OnWhisper;
         social.Invited += OnInvited;
 
-        presence = new Presence(net) { Log = LogLine };
+        presence = new Presence(net) { Log = Log.W };
         presenceTick.Tick += (_, _) => presence.Tick(IdleTime());
         presenceTick.Start();
 
@@ -46,8 +46,6 @@ public sealed partial class MainForm
         if (!GetLastInputInfo(ref li)) return TimeSpan.Zero;
         return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - li.Time));
     }
-
-    private static void LogLine(string line) => Log.W(line);
 
     private Roster MakeRoster() =>
         social.Loaded ? new Roster(FriendsOf(SProto.SocialRel.Friend), FriendsOf(SProto.SocialRel.Recv), FriendsOf(SProto.SocialRel.Sent),

@@ -133,7 +133,7 @@ public sealed partial class MainForm : Form
             {
                 // Logs only the first failure in a row, because dirFailed stays set until a
                 // success.
-                if (!dirFailed) LogLine("명부를 받지 못함");
+                if (!dirFailed) Log.W("명부를 받지 못함");
                 // dirFailed is set only when no earlier directory exists, so a stale good
                 // directory keeps being shown.
                 dirFailed = dir == null;
